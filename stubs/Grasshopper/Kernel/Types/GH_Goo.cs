@@ -1,0 +1,96 @@
+// Stand-in for the host node editor's data types (Grasshopper.Kernel.Types), written for this
+// project: goo wraps one value that flows along a wire, and casts it to what a component asks for.
+using System;
+using Rhino.Geometry;
+
+namespace Grasshopper.Kernel.Types
+{
+    public interface IGH_Goo
+    {
+        bool IsValid { get; }
+        string TypeName { get; }
+        bool CastFrom(object source);
+        bool CastTo<Q>(ref Q target);
+        object ScriptVariable();
+    }
+
+    public abstract class GH_Goo<T> : IGH_Goo
+    {
+        protected GH_Goo() { }
+        protected GH_Goo(T value) { Value = value; }
+        public virtual T Value { get; set; }
+        public virtual bool IsValid => Value != null;
+        public virtual string TypeName => typeof(T).Name;
+
+        public virtual bool CastFrom(object source)
+        {
+            if (source is T v) { Value = v; return true; }
+            return false;
+        }
+
+        public virtual bool CastTo<Q>(ref Q target)
+        {
+            if (Value is Q q) { target = q; return true; }
+            return false;
+        }
+
+        public virtual object ScriptVariable() => Value;
+        public override string ToString() => Value?.ToString() ?? "<null>";
+    }
+
+    /// <summary>Any object that has no goo of its own, e.g. a solver goal.</summary>
+    public class GH_ObjectWrapper : GH_Goo<object>
+    {
+        public GH_ObjectWrapper() { }
+        public GH_ObjectWrapper(object value) : base(value) { }
+    }
+
+    public class GH_Point : GH_Goo<Point3d>
+    {
+        public GH_Point() { }
+        public GH_Point(Point3d value) : base(value) { }
+        public override bool IsValid => Value.IsValid;
+    }
+
+    public class GH_Boolean : GH_Goo<bool>
+    {
+        public GH_Boolean() { }
+        public GH_Boolean(bool value) : base(value) { }
+    }
+
+    public class GH_Number : GH_Goo<double>
+    {
+        public GH_Number() { }
+        public GH_Number(double value) : base(value) { }
+
+        public override bool CastFrom(object source)
+        {
+            if (source is int i) { Value = i; return true; }
+            return base.CastFrom(source);
+        }
+
+        public override bool CastTo<Q>(ref Q target)
+        {
+            if (typeof(Q) == typeof(int)) { target = (Q)(object)(int)Math.Round(Value); return true; }
+            return base.CastTo(ref target);
+        }
+    }
+
+    public class GH_Integer : GH_Goo<int>
+    {
+        public GH_Integer() { }
+        public GH_Integer(int value) : base(value) { }
+
+        public override bool CastFrom(object source)
+        {
+            if (source is double d) { Value = (int)Math.Round(d); return true; }
+            return base.CastFrom(source);
+        }
+
+        public override bool CastTo<Q>(ref Q target)
+        {
+            if (typeof(Q) == typeof(double)) { target = (Q)(object)(double)Value; return true; }
+            return base.CastTo(ref target);
+        }
+    }
+}
