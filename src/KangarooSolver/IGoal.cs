@@ -15,6 +15,11 @@ namespace KangarooSolver
         Point3d[] PPos { get; set; }
         Vector3d[] Move { get; set; }
         double[] Weighting { get; set; }
+        /// <summary>For rigid bodies: the orientations the particles start with; null for plain points.</summary>
+        Plane[] InitialOrientation { get; set; }
+        /// <summary>For rigid bodies: the rotation asked of each particle, as axis times angle; null for none.</summary>
+        Vector3d[] Torque { get; set; }
+        double[] TorqueWeighting { get; set; }
         /// <summary>Sets Move and Weighting from the particles' current state.</summary>
         void Calculate(List<Particle> p);
         /// <summary>What the goal shows the user after a step.</summary>
@@ -28,6 +33,9 @@ namespace KangarooSolver
         public Point3d[] PPos { get; set; }
         public Vector3d[] Move { get; set; }
         public double[] Weighting { get; set; }
+        public Plane[] InitialOrientation { get; set; }
+        public Vector3d[] Torque { get; set; }
+        public double[] TorqueWeighting { get; set; }
 
         public abstract void Calculate(List<Particle> p);
         public virtual object Output(List<Particle> p) => null;

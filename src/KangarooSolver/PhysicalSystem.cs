@@ -35,7 +35,7 @@ namespace KangarooSolver
                 if (index < 0)
                 {
                     index = Particles.Count;
-                    Particles.Add(new Particle(goal.PPos[i]));
+                    Particles.Add(new Particle(goal.PPos[i], goal.InitialOrientation?[i] ?? Plane.WorldXY));
                 }
                 goal.PIndex[i] = index;
             }
@@ -47,6 +47,7 @@ namespace KangarooSolver
             foreach (var p in Particles)
             {
                 p.Position = p.StartPosition;
+                p.Orientation = p.StartOrientation;
                 p.Velocity = Vector3d.Zero;
             }
             Iterations = 0;
@@ -56,9 +57,9 @@ namespace KangarooSolver
         /// <summary>One iteration. The threshold is the caller's convergence level, read back through GetvSum.</summary>
         public void Step(List<IGoal> goals, bool parallel, double threshold)
         {
-            var moves = Moves(goals, parallel);
-            for (int i = 0; i < Particles.Count; i++) Particles[i].Position += moves[i];
-            vSum = Mean(moves);
+            var (moves, turns) = Ask(goals, parallel);
+            Apply(moves, turns, 1);
+            vSum = Mean(moves, turns);
             Iterations++;
         }
 
@@ -69,14 +70,14 @@ namespace KangarooSolver
         public void SoftHardStep(List<IGoal> soft, List<IGoal> hard, int hardIterations, double softMultiplier)
         {
             var start = Particles.Select(p => p.Position).ToArray();
-            var moves = Moves(soft, true);
-            for (int i = 0; i < Particles.Count; i++) Particles[i].Position += moves[i] * softMultiplier;
+            var (moves, turns) = Ask(soft, true);
+            Apply(moves, turns, softMultiplier);
             for (int k = 0; k < hardIterations; k++)
             {
-                moves = Moves(hard, true);
-                for (int i = 0; i < Particles.Count; i++) Particles[i].Position += moves[i];
+                (moves, turns) = Ask(hard, true);
+                Apply(moves, turns, 1);
             }
-            vSum = Mean(Particles.Select((p, i) => p.Position - start[i]).ToArray());
+            vSum = Mean(Particles.Select((p, i) => p.Position - start[i]).ToArray(), new Vector3d[0]);
             Iterations++;
         }
 
@@ -85,38 +86,63 @@ namespace KangarooSolver
         {
             for (int k = 0; k < iterations; k++)
             {
-                var moves = Moves(goals, true);
+                var (moves, turns) = Ask(goals, true);
                 for (int i = 0; i < Particles.Count; i++)
-                {
                     Particles[i].Velocity = Particles[i].Velocity * damping + moves[i];
-                    Particles[i].Position += Particles[i].Velocity;
-                }
-                vSum = Mean(Particles.Select(p => p.Velocity).ToArray());
+                var velocities = Particles.Select(p => p.Velocity).ToArray();
+                Apply(velocities, turns, 1);
+                vSum = Mean(velocities, turns);
                 Iterations++;
             }
         }
 
-        /// <summary>The weighted average of the moves that the goals ask of each particle.</summary>
-        Vector3d[] Moves(List<IGoal> goals, bool parallel)
+        /// <summary>
+        /// The weighted averages of the moves, and of the rotations (axis times angle), that the goals
+        /// ask of each particle.
+        /// </summary>
+        (Vector3d[] moves, Vector3d[] turns) Ask(List<IGoal> goals, bool parallel)
         {
             if (parallel) Parallel.ForEach(goals, g => g.Calculate(Particles));
             else goals.ForEach(g => g.Calculate(Particles));
 
-            var sum = new Vector3d[Particles.Count];
+            var moves = new Vector3d[Particles.Count];
+            var turns = new Vector3d[Particles.Count];
             var weight = new double[Particles.Count];
+            var turnWeight = new double[Particles.Count];
             foreach (var g in goals)
                 for (int j = 0; j < g.PIndex.Length; j++)
                 {
-                    sum[g.PIndex[j]] += g.Move[j] * g.Weighting[j];
-                    weight[g.PIndex[j]] += g.Weighting[j];
+                    int i = g.PIndex[j];
+                    moves[i] += g.Move[j] * g.Weighting[j];
+                    weight[i] += g.Weighting[j];
+                    if (g.Torque == null) continue;
+                    turns[i] += g.Torque[j] * g.TorqueWeighting[j];
+                    turnWeight[i] += g.TorqueWeighting[j];
                 }
-            for (int i = 0; i < sum.Length; i++)
-                sum[i] = weight[i] > 0 ? sum[i] / weight[i] : Vector3d.Zero;
-            return sum;
+            for (int i = 0; i < moves.Length; i++)
+            {
+                moves[i] = weight[i] > 0 ? moves[i] / weight[i] : Vector3d.Zero;
+                turns[i] = turnWeight[i] > 0 ? turns[i] / turnWeight[i] : Vector3d.Zero;
+            }
+            return (moves, turns);
         }
 
-        /// <summary>The mean of the squared lengths: how far, on average, the last step moved things.</summary>
-        static double Mean(Vector3d[] moves) => moves.Length == 0 ? 0 : moves.Sum(m => m.SquareLength) / moves.Length;
+        /// <summary>Moves each particle by scale times its move, and turns its orientation by scale times its turn.</summary>
+        void Apply(Vector3d[] moves, Vector3d[] turns, double scale)
+        {
+            for (int i = 0; i < Particles.Count; i++)
+            {
+                var p = Particles[i];
+                p.Position += moves[i] * scale;
+                if (!turns[i].IsZero)
+                    p.Orientation.Transform(Transform.Rotation(turns[i].Length * scale, turns[i], p.Orientation.Origin));
+                p.Orientation.Origin = p.Position;
+            }
+        }
+
+        /// <summary>The mean over the particles of the squared move and turn: how much, on average, a step changed things.</summary>
+        double Mean(Vector3d[] moves, Vector3d[] turns) =>
+            Particles.Count == 0 ? 0 : (moves.Sum(m => m.SquareLength) + turns.Sum(t => t.SquareLength)) / Particles.Count;
 
         /// <summary>The measure of the last step's movement that the solvers compare with their Threshold.</summary>
         public double GetvSum() => vSum;

@@ -15,6 +15,8 @@ namespace Grasshopper.Kernel
                 case null: return null;
                 case IGH_Goo goo: return goo;
                 case Point3d p: return new GH_Point(p);
+                case Line l: return new GH_Line(l);
+                case Plane pl: return new GH_Plane(pl);
                 case double d: return new GH_Number(d);
                 case int i: return new GH_Integer(i);
                 case bool b: return new GH_Boolean(b);

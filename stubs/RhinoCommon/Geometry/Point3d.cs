@@ -19,6 +19,7 @@ namespace Rhino.Geometry
         public static Point3d Unset => new Point3d(RhinoMath.UnsetValue, RhinoMath.UnsetValue, RhinoMath.UnsetValue);
         public bool IsValid => RhinoMath.IsValidDouble(X) && RhinoMath.IsValidDouble(Y) && RhinoMath.IsValidDouble(Z);
 
+        public void Transform(Transform xform) => this = xform * this;
         public double DistanceTo(Point3d other) => (this - other).Length;
         public double DistanceToSquared(Point3d other) => (this - other).SquareLength;
 

@@ -35,6 +35,21 @@ namespace Rhino.Geometry
             return true;
         }
 
+        /// <summary>The angle between the two directions, 0 to π; 0 when either has no length.</summary>
+        public static double VectorAngle(Vector3d a, Vector3d b)
+        {
+            if (!a.Unitize() || !b.Unitize()) return 0;
+            return Math.Atan2(CrossProduct(a, b).Length, a * b);
+        }
+
+        /// <summary>Rotates this vector in place by the angle (right hand) about the axis.</summary>
+        public bool Rotate(double angleRadians, Vector3d rotationAxis)
+        {
+            if (rotationAxis.IsZero) return false;
+            this = Transform.Rotation(angleRadians, rotationAxis, Point3d.Origin) * this;
+            return true;
+        }
+
         public static double Multiply(Vector3d a, Vector3d b) => a * b;
         public static Vector3d CrossProduct(Vector3d a, Vector3d b) =>
             new Vector3d(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);

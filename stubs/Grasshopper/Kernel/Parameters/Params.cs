@@ -12,6 +12,8 @@ namespace Grasshopper.Kernel.Parameters
     public class Param_Boolean : GH_Param<GH_Boolean> { }
     public class Param_Number : GH_Param<GH_Number> { }
     public class Param_Point : GH_Param<GH_Point> { }
+    public class Param_Line : GH_Param<GH_Line> { }
+    public class Param_Plane : GH_Param<GH_Plane> { }
 
     public class Param_Integer : GH_Param<GH_Integer> { }
 }

@@ -52,6 +52,18 @@ namespace Grasshopper.Kernel.Types
         public override bool IsValid => Value.IsValid;
     }
 
+    public class GH_Line : GH_Goo<Line>
+    {
+        public GH_Line() { }
+        public GH_Line(Line value) : base(value) { }
+    }
+
+    public class GH_Plane : GH_Goo<Plane>
+    {
+        public GH_Plane() { }
+        public GH_Plane(Plane value) : base(value) { }
+    }
+
     public class GH_Boolean : GH_Goo<bool>
     {
         public GH_Boolean() { }
