@@ -91,8 +91,8 @@ namespace Kangaroo2Component.UtilityComponents
                         {
                             // Other geometry is duplicated so the SpaceMorph changes a copy and
                             // leaves the input goo unchanged.
-                            GeometryBase g = goo.DuplicateGeometry();
-                            DA.SetData(0, g.Morph(hyperturn));
+                            GeometryBase g = GH_Convert.ToGeometryBase(goo.DuplicateGeometry());
+                            if (hyperturn.Morph(g)) DA.SetData(0, g);
                             return;
                         }
                     }

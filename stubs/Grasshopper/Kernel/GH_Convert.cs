@@ -5,8 +5,22 @@ using Rhino.Geometry;
 
 namespace Grasshopper.Kernel
 {
+    public enum GH_Conversion { Primary, Secondary, Both }
+
     public static class GH_Convert
     {
+        /// <summary>Reads a point from a point or its goo.</summary>
+        public static bool ToPoint3d(object data, ref Point3d destination, GH_Conversion conversion_level)
+        {
+            var raw = data is IGH_Goo goo ? goo.ScriptVariable() : data;
+            if (raw is Point3d p) { destination = p; return true; }
+            if (raw is Point point) { destination = point.Location; return true; }
+            return false;
+        }
+
+        /// <summary>The geometry that a value or its goo holds; null for anything else.</summary>
+        public static GeometryBase ToGeometryBase(object data) => (data is IGH_Goo goo ? goo.ScriptVariable() : data) as GeometryBase;
+
         /// <summary>The typed goo for a known type, a GH_ObjectWrapper for anything else.</summary>
         public static IGH_Goo ToGoo(object data)
         {
@@ -16,6 +30,12 @@ namespace Grasshopper.Kernel
                 case IGH_Goo goo: return goo;
                 case Point3d p: return new GH_Point(p);
                 case Line l: return new GH_Line(l);
+                case Circle ci: return new GH_Circle(ci);
+                case Arc a: return new GH_Arc(a);
+                case Curve cu: return new GH_Curve(cu);
+                case Polyline pl: return new GH_Curve(new PolylineCurve(pl));
+                case Mesh m: return new GH_Mesh(m);
+                case Point pt: return new GH_Point(pt.Location);
                 case Plane pl: return new GH_Plane(pl);
                 case double d: return new GH_Number(d);
                 case int i: return new GH_Integer(i);

@@ -35,6 +35,9 @@ namespace Rhino.Geometry
             return Translation((Vector3d)rotationCenter) * rotation * Translation(-(Vector3d)rotationCenter);
         }
 
+        /// <summary>Rotation by the angle about the world Z axis through the centre.</summary>
+        public static Transform Rotation(double angleRadians, Point3d rotationCenter) => Rotation(angleRadians, Vector3d.ZAxis, rotationCenter);
+
         /// <summary>Takes coordinates in plane0 to the same coordinates in plane1.</summary>
         public static Transform PlaneToPlane(Plane plane0, Plane plane1) => ToWorld(plane1) * FromWorld(plane0);
 

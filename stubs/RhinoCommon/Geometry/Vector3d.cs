@@ -42,6 +42,16 @@ namespace Rhino.Geometry
             return Math.Atan2(CrossProduct(a, b).Length, a * b);
         }
 
+        /// <summary>The angle from a to b seen on the plane, counter-clockwise about its normal: 0 to 2π.</summary>
+        public static double VectorAngle(Vector3d a, Vector3d b, Plane plane)
+        {
+            double angle = Math.Atan2(CrossProduct(a, b) * plane.ZAxis, a * b - (a * plane.ZAxis) * (b * plane.ZAxis));
+            return angle < 0 ? angle + 2 * Math.PI : angle;
+        }
+
+        public bool IsTiny() => IsTiny(RhinoMath.ZeroTolerance);
+        public bool IsTiny(double tolerance) => Math.Abs(X) <= tolerance && Math.Abs(Y) <= tolerance && Math.Abs(Z) <= tolerance;
+
         /// <summary>Rotates this vector in place by the angle (right hand) about the axis.</summary>
         public bool Rotate(double angleRadians, Vector3d rotationAxis)
         {

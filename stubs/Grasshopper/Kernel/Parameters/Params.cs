@@ -9,6 +9,15 @@ namespace Grasshopper.Kernel.Parameters
         protected override IGH_Goo Cast(object data) => GH_Convert.ToGoo(data);
     }
 
+    /// <summary>Holds any geometry, each item as the goo of its type.</summary>
+    public class Param_Geometry : GH_Param<IGH_GeometricGoo>
+    {
+        protected override IGH_GeometricGoo Cast(object data) => GH_Convert.ToGoo(data) as IGH_GeometricGoo;
+    }
+
+    public class Param_Circle : GH_Param<GH_Circle> { }
+    public class Param_Curve : GH_Param<GH_Curve> { }
+    public class Param_Mesh : GH_Param<GH_Mesh> { }
     public class Param_Boolean : GH_Param<GH_Boolean> { }
     public class Param_Number : GH_Param<GH_Number> { }
     public class Param_Point : GH_Param<GH_Point> { }

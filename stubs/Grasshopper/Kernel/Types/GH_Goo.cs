@@ -38,6 +38,25 @@ namespace Grasshopper.Kernel.Types
         public override string ToString() => Value?.ToString() ?? "<null>";
     }
 
+    public interface IGH_GeometricGoo : IGH_Goo
+    {
+        IGH_GeometricGoo DuplicateGeometry();
+    }
+
+    /// <summary>Goo of geometry: its copy holds a copy of the geometry.</summary>
+    public abstract class GH_GeometricGoo<T> : GH_Goo<T>, IGH_GeometricGoo
+    {
+        protected GH_GeometricGoo() { }
+        protected GH_GeometricGoo(T value) : base(value) { }
+
+        public IGH_GeometricGoo DuplicateGeometry()
+        {
+            var copy = (GH_GeometricGoo<T>)MemberwiseClone();
+            if (Value is GeometryBase g) copy.Value = (T)(object)g.Duplicate();
+            return copy;
+        }
+    }
+
     /// <summary>Any object that has no goo of its own, e.g. a solver goal.</summary>
     public class GH_ObjectWrapper : GH_Goo<object>
     {
@@ -45,17 +64,47 @@ namespace Grasshopper.Kernel.Types
         public GH_ObjectWrapper(object value) : base(value) { }
     }
 
-    public class GH_Point : GH_Goo<Point3d>
+    public class GH_Point : GH_GeometricGoo<Point3d>
     {
         public GH_Point() { }
         public GH_Point(Point3d value) : base(value) { }
         public override bool IsValid => Value.IsValid;
     }
 
-    public class GH_Line : GH_Goo<Line>
+    public class GH_Line : GH_GeometricGoo<Line>
     {
         public GH_Line() { }
         public GH_Line(Line value) : base(value) { }
+    }
+
+    public class GH_Circle : GH_GeometricGoo<Circle>
+    {
+        public GH_Circle() { }
+        public GH_Circle(Circle value) : base(value) { }
+    }
+
+    public class GH_Arc : GH_GeometricGoo<Arc>
+    {
+        public GH_Arc() { }
+        public GH_Arc(Arc value) : base(value) { }
+    }
+
+    public class GH_Curve : GH_GeometricGoo<Curve>
+    {
+        public GH_Curve() { }
+        public GH_Curve(Curve value) : base(value) { }
+
+        public override bool CastFrom(object source)
+        {
+            if (source is Polyline pl) { Value = new PolylineCurve(pl); return true; }
+            return base.CastFrom(source);
+        }
+    }
+
+    public class GH_Mesh : GH_GeometricGoo<Mesh>
+    {
+        public GH_Mesh() { }
+        public GH_Mesh(Mesh value) : base(value) { }
     }
 
     public class GH_Plane : GH_Goo<Plane>

@@ -1,0 +1,124 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Grasshopper.Kernel;
+using Kangaroo2Component.UtilityComponents;
+using Rhino.Geometry;
+using Xunit;
+
+public class MorphTests
+{
+    static void Near(Point3d expected, Point3d actual, double tolerance = 1e-9) =>
+        Assert.True(expected.DistanceTo(actual) < tolerance, $"expected {expected}, got {actual}");
+
+    static object Moebius(object geometry, double t = Math.PI / 4, bool fix = false)
+    {
+        var morph = new MoebiusTransform();
+        morph.Set(0, geometry);
+        morph.Set(2, t);
+        morph.Set(4, fix);
+        Host.Place(morph).NewSolution(false);
+        return morph.Out<object>(0).Single();
+    }
+
+    [Fact]
+    public void Moebius_keeps_points_on_the_circle_moves_others_and_comes_back_after_a_full_turn()
+    {
+        Near(new Point3d(1, 0, 0), (Point3d)Moebius(new Point3d(1, 0, 0)));
+        Near(new Point3d(0, -1, 0), (Point3d)Moebius(new Point3d(0, -1, 0)));
+        Near(new Point3d(0, 0, Math.Tan(Math.PI / 8)), (Point3d)Moebius(Point3d.Origin));
+        Near(new Point3d(0.3, 0.2, 0.5), (Point3d)Moebius(new Point3d(0.3, 0.2, 0.5), 2 * Math.PI));
+    }
+
+    [Fact]
+    public void Moebius_maps_circles_arcs_curves_and_meshes_and_FixSphere_shifts_and_scales()
+    {
+        var hyperturn = new MoebiusTransform.Hyperturn(Math.PI / 4, new Circle(1), 0, false);
+        var circle = new Circle(new Point3d(0.2, 0, 0.1), 0.5);
+        var outCircle = (Circle)Moebius(circle);
+        Assert.Equal(outCircle.Radius, outCircle.Center.DistanceTo(hyperturn.MorphPoint(circle.PointAt(2.5))), 9);
+
+        var arc = new Arc(new Point3d(1, 0, 0), new Point3d(0, 0.5, 0.5), new Point3d(-1, 0, 0));
+        var outArc = (Arc)Moebius(arc);
+        Near(hyperturn.MorphPoint(arc.StartPoint), outArc.StartPoint);
+        Near(hyperturn.MorphPoint(arc.EndPoint), outArc.EndPoint);
+
+        var throughPole = new Arc(new Point3d(1, 0, 0), new Point3d(0, 0, -1), new Point3d(-1, 0, 0));
+        var line = (Line)Moebius(throughPole, Math.PI / 2);
+        Near(new Point3d(1, 0, 0), line.From);
+        Near(new Point3d(-1, 0, 0), line.To);
+
+        var curve = new PolylineCurve(new[] { Point3d.Origin, new Point3d(0.5, 0, 0) });
+        var outCurve = (PolylineCurve)Moebius(curve);
+        Near(hyperturn.MorphPoint(new Point3d(0.5, 0, 0)), outCurve.Point(1));
+        Near(new Point3d(0.5, 0, 0), curve.Point(1));
+        var mesh = new Mesh();
+        mesh.Vertices.Add(0, 0, 0);
+        mesh.Vertices.Add(0.5, 0, 0);
+        mesh.Vertices.Add(0, 0.5, 0);
+        mesh.Faces.AddFace(0, 1, 2);
+        Near(hyperturn.MorphPoint(Point3d.Origin), ((Mesh)Moebius(mesh)).Vertices[0]);
+        Near(Point3d.Origin, mesh.Vertices[0]);
+
+        double z = (Math.Tan(Math.PI / 8) - 1) * Math.Cos(Math.PI / 4);
+        Near(new Point3d(0, 0, z), (Point3d)Moebius(Point3d.Origin, fix: true));
+    }
+
+    /// <summary>Two unit quads side by side and a triangle beside them, flat at Z = 0.</summary>
+    static Mesh TriQuadMesh()
+    {
+        var m = new Mesh();
+        foreach (var p in new[] { (0, 0), (1, 0), (1, 1), (0, 1), (2, 0), (2, 1), (3, 0.5) }) m.Vertices.Add(p.Item1, p.Item2, 0);
+        m.Faces.AddFace(0, 1, 2, 3);
+        m.Faces.AddFace(1, 4, 5, 2);
+        m.Faces.AddFace(4, 6, 5);
+        return m;
+    }
+
+    static List<PolylineCurve> MorphToMesh(Mesh mesh, params Point3d[][] curves)
+    {
+        var morph = new MorphToMesh();
+        morph.Set(0, curves.Select(c => (object)new PolylineCurve(c)).ToArray());
+        if (mesh != null) morph.Set(1, mesh);
+        Host.Place(morph).NewSolution(false);
+        Assert.Equal(Enumerable.Range(3, 6), morph.Out<PolylineCurve>(1).Select(p => p.PointCount - 1));
+        return morph.Out<PolylineCurve>(0);
+    }
+
+    [Fact]
+    public void MorphToMesh_maps_pieces_from_the_reference_polygons_onto_every_face_with_as_many_sides()
+    {
+        double r = 4 * Math.Sqrt(0.5);
+        var inSquare = new[] { new Point3d(10 + r, -r, 0), new Point3d(10, 0, 0.5) };
+        var inTriangle = new[] { new Point3d(4 * Math.Cos(Math.PI / 6), -2, 0), new Point3d(0, 0, 1) };
+
+        var result = MorphToMesh(TriQuadMesh(), inSquare, inTriangle);
+
+        Assert.Equal(3, result.Count);
+        Near(new Point3d(0, 0, 0), result[0].Point(0));
+        Near(new Point3d(0.5, 0.5, 0.5), result[0].Point(1));
+        Near(new Point3d(1, 0, 0), result[1].Point(0));
+        Near(new Point3d(1.5, 0.5, 0.5), result[1].Point(1));
+        Near(new Point3d(2, 0, 0), result[2].Point(0));
+        Near(new Point3d(7.0 / 3, 0.5, 1), result[2].Point(1));
+    }
+
+    [Fact]
+    public void MorphToMesh_uses_ngons_skips_pieces_across_two_slots_and_outputs_only_Ref_without_input()
+    {
+        var pentagon = new Mesh();
+        for (int i = 0; i < 5; i++) pentagon.Vertices.Add(Math.Cos(2 * Math.PI * i / 5), Math.Sin(2 * Math.PI * i / 5), 0);
+        pentagon.Faces.AddFace(0, 1, 2);
+        pentagon.Faces.AddFace(0, 2, 3);
+        pentagon.Faces.AddFace(0, 3, 4);
+        pentagon.Ngons.AddNgon(MeshNgon.Create(new[] { 0, 1, 2, 3, 4 }, new[] { 0, 1, 2 }));
+        double a = Math.PI / 5 - Math.PI / 2;
+        var atVertex = new[] { new Point3d(20 + 4 * Math.Cos(a), 4 * Math.Sin(a), 0), new Point3d(20, 0, 0) };
+
+        var result = MorphToMesh(pentagon, atVertex, new[] { new Point3d(3, 0, 0), new Point3d(8, 0, 0) });
+
+        Near(pentagon.Vertices[4], result.Single().Point(0));
+        Near(Point3d.Origin, result.Single().Point(1), 1e-6);
+        Assert.Empty(MorphToMesh(null, atVertex));
+    }
+}
