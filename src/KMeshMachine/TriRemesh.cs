@@ -1234,7 +1234,7 @@ namespace Kangaroo2Component.KMeshMachine
                 Vector3d n = new Vector3d();
                 int[] vFs = P.Vertices.GetVertexFaces(i);
                 for (int j = 0; j < vFs.Length; j++)
-                    if (vFs[j] > 0) n += faceNormals[vFs[j]];
+                    if (vFs[j] >= 0) n += faceNormals[vFs[j]];
                 if (Unitize) n.Unitize();
                 vNormals[i] = n;
             });
@@ -1277,7 +1277,7 @@ namespace Kangaroo2Component.KMeshMachine
             {
                 double a = 0;
                 int[] vFs = P.Vertices.GetVertexFaces(i);
-                for (int j = 0; j < vFs.Length; j++) if (vFs[j] > 0) a += faceAreas[vFs[j]];
+                for (int j = 0; j < vFs.Length; j++) if (vFs[j] >= 0) a += faceAreas[vFs[j]];
                 vertAreas[i] = a;
             });
             return vertAreas;

@@ -56,6 +56,10 @@ namespace Grasshopper.Kernel
 
         public GH_Document OnPingDocument() => Document;
 
+        /// <summary>The document's absolute tolerance: a setting of the host, 0.001 unless set.</summary>
+        public static double Tolerance { get; set; } = 0.001;
+        public static double DocumentTolerance() => Tolerance;
+
         /// <summary>Marks this component and everything downstream of it for the next solution; with recompute, starts one.</summary>
         public void ExpireSolution(bool recompute)
         {
@@ -122,6 +126,7 @@ namespace Grasshopper.Kernel
             public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Point>(name, nickname, description, access);
             public int AddCircleParameter(string name, string nickname, string description, GH_ParamAccess access, Rhino.Geometry.Circle @default) => Add<Param_Circle>(name, nickname, description, access, @default);
             public int AddMeshParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Mesh>(name, nickname, description, access);
+            public int AddGeometryParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Geometry>(name, nickname, description, access);
             public int AddLineParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Line>(name, nickname, description, access);
             public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Plane>(name, nickname, description, access);
         }
@@ -135,6 +140,10 @@ namespace Grasshopper.Kernel
             public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Point>(name, nickname, description, access);
             public int AddGeometryParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Geometry>(name, nickname, description, access);
             public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Curve>(name, nickname, description, access);
+            public int AddMeshParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Mesh>(name, nickname, description, access);
+            public int AddLineParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Line>(name, nickname, description, access);
+            /// <summary>Hides the output's preview in the host's viewport.</summary>
+            public void HideParameter(int index) => list[index].Hidden = true;
             public void Register_GenericParam(string name, string nickname, string description) => Add<Param_GenericObject>(name, nickname, description, GH_ParamAccess.item);
         }
     }

@@ -18,6 +18,18 @@ namespace Grasshopper.Kernel
             return false;
         }
 
+        /// <summary>Reads a curve from a curve, polyline or line, or its goo.</summary>
+        public static bool ToCurve(object data, ref Curve destination, GH_Conversion conversion_level)
+        {
+            switch (data is IGH_Goo goo ? goo.ScriptVariable() : data)
+            {
+                case Curve c: destination = c; return true;
+                case Polyline pl: destination = new PolylineCurve(pl); return true;
+                case Line l: destination = new PolylineCurve(new[] { l.From, l.To }); return true;
+                default: return false;
+            }
+        }
+
         /// <summary>The geometry that a value or its goo holds; null for anything else.</summary>
         public static GeometryBase ToGeometryBase(object data) => (data is IGH_Goo goo ? goo.ScriptVariable() : data) as GeometryBase;
 

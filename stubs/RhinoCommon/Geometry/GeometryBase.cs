@@ -30,6 +30,7 @@ namespace Rhino.Geometry
         public Point3d Max { get; set; }
 
         public BoundingBox(Point3d min, Point3d max) { Min = min; Max = max; }
+        public Vector3d Diagonal => Max - Min;
 
         public BoundingBox(IEnumerable<Point3d> points)
         {

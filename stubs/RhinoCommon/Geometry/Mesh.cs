@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Rhino.Geometry
 {
-    public class Mesh : GeometryBase
+    public partial class Mesh : GeometryBase
     {
         public Mesh()
         {
@@ -80,6 +80,19 @@ namespace Rhino.Geometry
         public int AddFace(MeshFace face) { Add(face); return Count - 1; }
         public int AddFace(int a, int b, int c) => AddFace(new MeshFace(a, b, c));
         public int AddFace(int a, int b, int c, int d) => AddFace(new MeshFace(a, b, c, d));
+
+        /// <summary>Splits each quad A-B-C-D into A-B-C and A-C-D.</summary>
+        public bool ConvertQuadsToTriangles()
+        {
+            var faces = new List<MeshFace>(this);
+            Clear();
+            foreach (var f in faces)
+            {
+                AddFace(f.A, f.B, f.C);
+                if (f.IsQuad) AddFace(f.A, f.C, f.D);
+            }
+            return true;
+        }
     }
 
     public class MeshVertexNormalList : List<Vector3d>

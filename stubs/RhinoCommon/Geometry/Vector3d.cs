@@ -14,6 +14,7 @@ namespace Rhino.Geometry
 
         public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
         public Vector3d(Point3d p) : this(p.X, p.Y, p.Z) { }
+        public Vector3d(Vector3d v) : this(v.X, v.Y, v.Z) { }
 
         public static Vector3d Zero => new Vector3d(0, 0, 0);
         public static Vector3d XAxis => new Vector3d(1, 0, 0);
@@ -47,6 +48,14 @@ namespace Rhino.Geometry
         {
             double angle = Math.Atan2(CrossProduct(a, b) * plane.ZAxis, a * b - (a * plane.ZAxis) * (b * plane.ZAxis));
             return angle < 0 ? angle + 2 * Math.PI : angle;
+        }
+
+        /// <summary>1 when parallel, -1 when antiparallel (within one degree), 0 otherwise.</summary>
+        public int IsParallelTo(Vector3d other)
+        {
+            double angle = VectorAngle(this, other);
+            if (IsZero || other.IsZero) return 0;
+            return angle <= Math.PI / 180 ? 1 : angle >= Math.PI - Math.PI / 180 ? -1 : 0;
         }
 
         public bool IsTiny() => IsTiny(RhinoMath.ZeroTolerance);

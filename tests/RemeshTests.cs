@@ -1,0 +1,92 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Grasshopper.Kernel;
+using Kangaroo2Component.KMeshMachine;
+using Rhino.Geometry;
+using Xunit;
+
+public class RemeshTests
+{
+    /// <summary>A flat grid of n × n unit quads at Z = 0.</summary>
+    static Mesh Grid(int n)
+    {
+        var m = new Mesh();
+        for (int j = 0; j <= n; j++)
+            for (int i = 0; i <= n; i++) m.Vertices.Add(i, j, 0);
+        for (int j = 0; j < n; j++)
+            for (int i = 0; i < n; i++) m.Faces.AddFace(j * (n + 1) + i, j * (n + 1) + i + 1, (j + 1) * (n + 1) + i + 1, (j + 1) * (n + 1) + i);
+        return m;
+    }
+
+    static TriRemesh Remesh(object geometry, double? length = null, bool? sharp = null, params object[] features)
+    {
+        var remesh = new TriRemesh();
+        remesh.Set(0, geometry);
+        if (length != null) remesh.Set(4, length.Value);
+        if (sharp != null) remesh.Set(2, sharp.Value);
+        remesh.Set(3, features);
+        Host.Place(remesh).NewSolution(false);
+        return remesh;
+    }
+
+    static List<double> EdgeLengths(Mesh m) => Edges(m).Keys.Select(e => m.Vertices[e.Item1].DistanceTo(m.Vertices[e.Item2])).ToList();
+
+    /// <summary>Each edge of the mesh's faces, with how many faces use it.</summary>
+    static Dictionary<(int, int), int> Edges(Mesh m)
+    {
+        var edges = new Dictionary<(int, int), int>();
+        foreach (var f in m.Faces)
+            for (int j = 0; j < 3; j++)
+            {
+                var key = (Math.Min(f[j], f[(j + 1) % 3]), Math.Max(f[j], f[(j + 1) % 3]));
+                edges[key] = edges.TryGetValue(key, out int n) ? n + 1 : 1;
+            }
+        return edges;
+    }
+
+    static bool OnOutline(Point3d p) => Math.Min(Math.Min(p.X, 10 - p.X), Math.Min(p.Y, 10 - p.Y)) < 1e-9;
+
+    [Fact]
+    public void TriRemesh_turns_a_quad_grid_into_triangles_of_the_asked_length_on_it_keeping_the_outline()
+    {
+        var remesh = Remesh(Grid(10), 0.5);
+
+        var t = remesh.Out<Mesh>(0).Single();
+        var lengths = EdgeLengths(t);
+        Assert.True(lengths.Count(l => l > 0.5 * 4 / 3) < lengths.Count / 100, "long edges stay only where a neighbour changed in the last pass");
+        Assert.True(lengths.Max() < 0.5 * 1.5);
+        Assert.True(lengths.Count(l => l < 0.4) < lengths.Count / 20);
+        Assert.InRange(lengths.Average(), 0.45, 0.55);
+        Assert.All(t.Vertices, v => Assert.True(Math.Abs(v.Z) < 1e-9 && v.X > -1e-9 && v.X < 10 + 1e-9 && v.Y > -1e-9 && v.Y < 10 + 1e-9));
+        var naked = Edges(t).Where(e => e.Value == 1).Select(e => e.Key).ToList();
+        Assert.All(naked, e => Assert.True(OnOutline(t.Vertices[e.Item1]) && OnOutline(t.Vertices[e.Item2])));
+        Assert.Equal(40, naked.Sum(e => t.Vertices[e.Item1].DistanceTo(t.Vertices[e.Item2])), 6);
+        Assert.Equal(t.Vertices.Count, remesh.Out<Mesh>(1).Single().Ngons.Count);
+    }
+
+    [Fact]
+    public void TriRemesh_keeps_folds_only_when_sharp_fills_closed_curves_defaults_its_length_and_holds_feature_points()
+    {
+        var fold = new Mesh();
+        for (int j = 0; j <= 10; j++)
+            for (int i = 0; i <= 10; i++) fold.Vertices.Add(i, Math.Min(j, 5), Math.Max(j - 5, 0));
+        for (int j = 0; j < 10; j++)
+            for (int i = 0; i < 10; i++) fold.Faces.AddFace(j * 11 + i, j * 11 + i + 1, (j + 1) * 11 + i + 1, (j + 1) * 11 + i);
+        double FoldLength(bool sharp) => Remesh(fold, 0.5, sharp).Out<Line>(2)
+            .Where(l => Math.Abs(l.From.Y - 5) + Math.Abs(l.From.Z) + Math.Abs(l.To.Y - 5) + Math.Abs(l.To.Z) < 1e-6).Sum(l => l.Length);
+        Assert.Equal(10, FoldLength(true), 6);
+        Assert.Equal(0, FoldLength(false));
+
+        var rectangle = new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(4, 0, 0), new Point3d(4, 2, 0), new Point3d(0, 2, 0), new Point3d(0, 0, 0) });
+        var filled = Remesh(rectangle, 0.3).Out<Mesh>(0).Single();
+        double area = filled.Faces.Sum(f => Vector3d.CrossProduct(filled.Vertices[f.B] - filled.Vertices[f.A], filled.Vertices[f.C] - filled.Vertices[f.A]).Length / 2);
+        Assert.Equal(8, area, 6);
+        Assert.All(filled.Vertices, v => Assert.True(v.X > -1e-9 && v.X < 4 + 1e-9 && v.Y > -1e-9 && v.Y < 2 + 1e-9));
+
+        Assert.InRange(EdgeLengths(Remesh(Grid(10)).Out<Mesh>(0).Single()).Average(), 0.9 * Math.Sqrt(200) / 30, 1.1 * Math.Sqrt(200) / 30);
+
+        var feature = new Point3d(3, 4, 0);
+        Assert.Contains(Remesh(Grid(10), 0.5, null, feature).Out<Mesh>(0).Single().Vertices, v => v.DistanceTo(feature) < 1e-9);
+    }
+}
