@@ -89,4 +89,62 @@ public class RemeshTests
         var feature = new Point3d(3, 4, 0);
         Assert.Contains(Remesh(Grid(10), 0.5, null, feature).Out<Mesh>(0).Single().Vertices, v => v.DistanceTo(feature) < 1e-9);
     }
+
+    /// <summary>Whether every edge, with vertices at one position taken as one, bounds exactly two faces.</summary>
+    static bool IsClosed(Mesh m)
+    {
+        var at = new Dictionary<Point3d, int>();
+        var tv = m.Vertices.Select(p => at.TryGetValue(p, out int i) ? i : (at[p] = at.Count)).ToArray();
+        var welded = new Mesh();
+        welded.Vertices.AddVertices(at.Keys);
+        foreach (var f in m.Faces) welded.Faces.AddFace(tv[f.A], tv[f.B], tv[f.C]);
+        return Edges(welded).Values.All(n => n == 2);
+    }
+
+    [Fact]
+    public void TriRemesh_on_a_box_Brep_keeps_its_twelve_edges_as_creases_and_its_corners()
+    {
+        var box = Brep.CreateFromBox(new BoundingBox(new Point3d(0, 0, 0), new Point3d(4, 4, 4)));
+        var remesh = Remesh(box, 0.5);
+
+        var t = remesh.Out<Mesh>(0).Single();
+        Assert.True(IsClosed(t));
+        Assert.InRange(EdgeLengths(t).Average(), 0.45, 0.55);
+        bool OnBox(Point3d p) => new[] { p.X, p.Y, p.Z }.Any(c => Math.Abs(c) < 1e-9 || Math.Abs(c - 4) < 1e-9) && new[] { p.X, p.Y, p.Z }.All(c => c > -1e-9 && c < 4 + 1e-9);
+        Assert.All(t.Vertices, v => Assert.True(OnBox(v), $"{v} is off the box"));
+        for (int corner = 0; corner < 8; corner++)
+        {
+            var p = new Point3d(corner & 1, (corner >> 1) & 1, (corner >> 2) & 1) * 4;
+            Assert.Contains(t.Vertices, v => v == p);
+        }
+        var creases = remesh.Out<Line>(2);
+        Assert.Equal(48, creases.Sum(l => l.Length), 6);
+        bool OnBoxEdge(Point3d p) => new[] { p.X, p.Y, p.Z }.Count(c => Math.Abs(c) < 1e-9 || Math.Abs(c - 4) < 1e-9) >= 2;
+        Assert.All(creases, l => Assert.True(OnBoxEdge(l.From) && OnBoxEdge(l.To)));
+
+        Assert.Empty(Remesh(box, 0.5, false).Out<Line>(2));
+    }
+
+    [Fact]
+    public void TriRemesh_on_a_plane_surface_gives_a_flat_patch_keeping_its_outline()
+    {
+        var surface = new PlaneSurface(Plane.WorldXY, new Interval(0, 10), new Interval(0, 10));
+        var t = Remesh(surface, 0.5).Out<Mesh>(0).Single();
+
+        Assert.All(t.Vertices, v => Assert.True(Math.Abs(v.Z) < 1e-9 && v.X > -1e-9 && v.X < 10 + 1e-9 && v.Y > -1e-9 && v.Y < 10 + 1e-9));
+        var naked = Edges(t).Where(e => e.Value == 1).Select(e => e.Key).ToList();
+        Assert.All(naked, e => Assert.True(OnOutline(t.Vertices[e.Item1]) && OnOutline(t.Vertices[e.Item2])));
+        Assert.Equal(40, naked.Sum(e => t.Vertices[e.Item1].DistanceTo(t.Vertices[e.Item2])), 6);
+        Assert.InRange(EdgeLengths(t).Average(), 0.45, 0.55);
+    }
+
+    [Fact]
+    public void TriRemesh_on_a_SubD_remeshes_its_control_net()
+    {
+        var t = Remesh(SubD.CreateFromMesh(Grid(10)), 0.5).Out<Mesh>(0).Single();
+
+        Assert.All(t.Vertices, v => Assert.True(Math.Abs(v.Z) < 1e-9 && v.X > -1e-9 && v.X < 10 + 1e-9 && v.Y > -1e-9 && v.Y < 10 + 1e-9));
+        Assert.Equal(100, t.Faces.Sum(f => Vector3d.CrossProduct(t.Vertices[f.B] - t.Vertices[f.A], t.Vertices[f.C] - t.Vertices[f.A]).Length / 2), 6);
+        Assert.InRange(EdgeLengths(t).Average(), 0.45, 0.55);
+    }
 }

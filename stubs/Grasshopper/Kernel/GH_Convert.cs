@@ -47,6 +47,9 @@ namespace Grasshopper.Kernel
                 case Curve cu: return new GH_Curve(cu);
                 case Polyline pl: return new GH_Curve(new PolylineCurve(pl));
                 case Mesh m: return new GH_Mesh(m);
+                case Brep b: return new GH_Brep(b);
+                case Surface s: return new GH_Surface(s);
+                case SubD sd: return new GH_SubD(sd);
                 case Point pt: return new GH_Point(pt.Location);
                 case Plane pl: return new GH_Plane(pl);
                 case double d: return new GH_Number(d);

@@ -107,6 +107,24 @@ namespace Grasshopper.Kernel.Types
         public GH_Mesh(Mesh value) : base(value) { }
     }
 
+    public class GH_Brep : GH_GeometricGoo<Brep>
+    {
+        public GH_Brep() { }
+        public GH_Brep(Brep value) : base(value) { }
+    }
+
+    public class GH_Surface : GH_GeometricGoo<Surface>
+    {
+        public GH_Surface() { }
+        public GH_Surface(Surface value) : base(value) { }
+    }
+
+    public class GH_SubD : GH_GeometricGoo<SubD>
+    {
+        public GH_SubD() { }
+        public GH_SubD(SubD value) : base(value) { }
+    }
+
     public class GH_Plane : GH_Goo<Plane>
     {
         public GH_Plane() { }
