@@ -142,6 +142,7 @@ namespace Grasshopper.Kernel
             public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Curve>(name, nickname, description, access);
             public int AddMeshParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Mesh>(name, nickname, description, access);
             public int AddLineParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Line>(name, nickname, description, access);
+            public int AddSubDParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_SubD>(name, nickname, description, access);
             /// <summary>Hides the output's preview in the host's viewport.</summary>
             public void HideParameter(int index) => list[index].Hidden = true;
             public void Register_GenericParam(string name, string nickname, string description) => Add<Param_GenericObject>(name, nickname, description, GH_ParamAccess.item);

@@ -144,6 +144,9 @@ namespace Rhino.Geometry
 
     public partial class Mesh
     {
+        /// <summary>A copy of the SubD's control mesh: the stand-in computes no subdivision, whatever the density.</summary>
+        public static Mesh CreateFromSubD(SubD subd, int displayDensity) => subd?.ControlNet.DuplicateMesh();
+
         /// <summary>
         /// One triangle mesh per Brep face, with no edge longer than MaximumEdgeLength: a quad face
         /// as a grid, any other as its corner fan, each triangle split evenly. Points on a Brep

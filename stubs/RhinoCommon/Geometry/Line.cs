@@ -16,6 +16,15 @@ namespace Rhino.Geometry
         public double Length => Direction.Length;
         public Point3d PointAt(double t) => From + Direction * t;
 
+        /// <summary>The distance to the line, or to the segment when limitToFiniteSegment.</summary>
+        public double DistanceTo(Point3d testPoint, bool limitToFiniteSegment)
+        {
+            var d = Direction;
+            double t = d.SquareLength > 0 ? ((testPoint - From) * d) / d.SquareLength : 0;
+            if (limitToFiniteSegment) t = Math.Max(0, Math.Min(1, t));
+            return testPoint.DistanceTo(PointAt(t));
+        }
+
         public override string ToString() => $"{From} → {To}";
     }
 }

@@ -10,8 +10,8 @@ namespace Rhino.Geometry
     {
         public Mesh()
         {
-            Vertices = new MeshVertexList();
-            Faces = new MeshFaceList();
+            Vertices = new MeshVertexList { mesh = this };
+            Faces = new MeshFaceList { mesh = this };
             Normals = new MeshVertexNormalList(this);
             Ngons = new MeshNgonList();
         }
@@ -51,6 +51,41 @@ namespace Rhino.Geometry
 
     public class MeshVertexList : List<Point3d>
     {
+        internal Mesh mesh;
+        public Point3d Point3dAt(int index) => this[index];
+        /// <summary>The faces that use the vertex.</summary>
+        public int[] GetVertexFaces(int vertexIndex) => Enumerable.Range(0, mesh.Faces.Count).Where(f => mesh.Corners(f).Contains(vertexIndex)).ToArray();
+
+        /// <summary>The vertices joined to this one by a face edge.</summary>
+        public int[] GetConnectedVertices(int vertexIndex) =>
+            Enumerable.Range(0, mesh.Faces.Count).Select(mesh.Corners).Where(c => c.Contains(vertexIndex))
+                .SelectMany(c => { int k = Array.IndexOf(c, vertexIndex); return new[] { c[(k + c.Length - 1) % c.Length], c[(k + 1) % c.Length] }; })
+                .Distinct().ToArray();
+
+        /// <summary>Makes vertices at one position a single vertex, the first of them; the flags are the host's, positions alone decide here.</summary>
+        public bool CombineIdentical(bool ignoreNormals, bool ignoreAdditional)
+        {
+            var first = new Dictionary<Point3d, int>();
+            var kept = new List<int>();
+            var map = new int[Count];
+            for (int i = 0; i < Count; i++)
+            {
+                if (!first.TryGetValue(this[i], out int k)) { first[this[i]] = k = kept.Count; kept.Add(i); }
+                map[i] = k;
+            }
+            if (kept.Count == Count) return false;
+            var points = kept.Select(i => this[i]).ToList();
+            Clear();
+            AddRange(points);
+            for (int f = 0; f < mesh.Faces.Count; f++)
+            {
+                var c = mesh.Faces[f];
+                mesh.Faces[f] = new MeshFace(map[c.A], map[c.B], map[c.C], map[c.D]);
+            }
+            mesh.Normals.Clear();
+            return true;
+        }
+
         public int Add(double x, double y, double z) { Add(new Point3d(x, y, z)); return Count - 1; }
         public void AddVertices(IEnumerable<Point3d> vertices) => AddRange(vertices);
         public bool SetVertex(int index, double x, double y, double z) => SetVertex(index, new Point3d(x, y, z));
@@ -77,6 +112,35 @@ namespace Rhino.Geometry
 
     public class MeshFaceList : List<MeshFace>
     {
+        internal Mesh mesh;
+
+        /// <summary>The faces reached from the start face across shared edges, the start face included.</summary>
+        public int[] GetConnectedFacesToEdges(int startFaceIndex, bool treatNonmanifoldLikeUnwelded)
+        {
+            var edges = mesh.TopologyEdges;
+            var byFace = Enumerable.Range(0, Count).Select(_ => new List<int>()).ToList();
+            for (int e = 0; e < edges.Count; e++)
+                foreach (int f in edges.faces[e]) byFace[f].Add(e);
+            var seen = new HashSet<int> { startFaceIndex };
+            var todo = new Queue<int>(seen);
+            while (todo.Count > 0)
+                foreach (int e in byFace[todo.Dequeue()])
+                    foreach (int g in edges.faces[e])
+                        if (seen.Add(g)) todo.Enqueue(g);
+            return seen.OrderBy(f => f).ToArray();
+        }
+
+        /// <summary>Removes the faces; the vertices stay.</summary>
+        public int DeleteFaces(IEnumerable<int> faceIndexes, bool compact)
+        {
+            var gone = new HashSet<int>(faceIndexes);
+            int before = Count;
+            var kept = this.Where((f, i) => !gone.Contains(i)).ToList();
+            Clear();
+            AddRange(kept);
+            return before - Count;
+        }
+
         public int AddFace(MeshFace face) { Add(face); return Count - 1; }
         public int AddFace(int a, int b, int c) => AddFace(new MeshFace(a, b, c));
         public int AddFace(int a, int b, int c, int d) => AddFace(new MeshFace(a, b, c, d));

@@ -88,6 +88,18 @@ namespace Rhino.Geometry
             return a + ab * v + ac * w;
         }
 
+        /// <summary>
+        /// Whether the point is inside the closed mesh: on it (within tolerance) unless strictlyIn,
+        /// else by the parity of a ray's crossings.
+        /// </summary>
+        public bool IsPointInside(Point3d point, double tolerance, bool strictlyIn)
+        {
+            var closest = ClosestMeshPoint(point, 0);
+            if (closest != null && closest.Point.DistanceTo(point) <= Math.Max(tolerance, RhinoMath.ZeroTolerance)) return !strictlyIn;
+            var ray = new Ray3d(point, new Vector3d(0.5773, 0.4142, 0.7071));
+            return Triangles().Count(t => Intersect.Intersection.RayTriangle(ray, t.a, t.b, t.c) >= 0) % 2 == 1;
+        }
+
         /// <summary>Triangles filling a closed planar polyline, by ear clipping.</summary>
         public static Mesh CreateFromClosedPolyline(Polyline polyline)
         {

@@ -24,6 +24,8 @@ namespace Rhino.Geometry
             for (int i = 0; i < Count; i++) this[i] = xform * this[i];
         }
 
+        public Line[] GetSegments() => Enumerable.Range(0, Math.Max(0, Count - 1)).Select(i => new Line(this[i], this[i + 1])).ToArray();
+
         /// <summary>At least two points, with no segment of zero length.</summary>
         public bool IsValid => Count > 1 && this.Zip(this.Skip(1), (a, b) => a != b).All(x => x);
         public NurbsCurve ToNurbsCurve() => new NurbsCurve(this);

@@ -24,5 +24,12 @@ namespace Grasshopper.Kernel.Parameters
     public class Param_Line : GH_Param<GH_Line> { }
     public class Param_Plane : GH_Param<GH_Plane> { }
 
-    public class Param_Integer : GH_Param<GH_Integer> { }
+    public class Param_SubD : GH_Param<GH_SubD> { }
+
+    public class Param_Integer : GH_Param<GH_Integer>
+    {
+        /// <summary>Names that the host's menu offers for values of this input.</summary>
+        public System.Collections.Generic.Dictionary<string, int> NamedValues { get; } = new System.Collections.Generic.Dictionary<string, int>();
+        public void AddNamedValue(string name, int value) => NamedValues[name] = value;
+    }
 }

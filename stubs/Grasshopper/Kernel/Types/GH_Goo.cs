@@ -105,6 +105,13 @@ namespace Grasshopper.Kernel.Types
     {
         public GH_Mesh() { }
         public GH_Mesh(Mesh value) : base(value) { }
+
+        /// <summary>A SubD reads as its control mesh.</summary>
+        public override bool CastFrom(object source)
+        {
+            if (source is SubD subd) { Value = Mesh.CreateFromSubD(subd, 0); return true; }
+            return base.CastFrom(source);
+        }
     }
 
     public class GH_Brep : GH_GeometricGoo<Brep>
