@@ -8,9 +8,6 @@ public class AnchorTests
 {
     static readonly Point3d P = new Point3d(1, 2, 3), Q = new Point3d(4, 2, 3);
 
-    static void Near(Point3d expected, Point3d actual, double tolerance = 1e-9) =>
-        Assert.True(expected.DistanceTo(actual) < tolerance, $"expected {expected}, got {actual}");
-
     [Fact]
     public void Anchor_makes_a_goal_per_point_holding_it_unless_a_target_is_given_with_its_strength()
     {
@@ -28,8 +25,8 @@ public class AnchorTests
 
         Assert.Equal(2, hold.Params.Output[0].VolatileDataCount);
         var v = solver.Out<Point3d>(1);
-        Near(P + new Vector3d(0, 0, 1), v[0]);
-        Near(Q + new Vector3d(0, 1, 0), v[1]);
+        Host.Near(P + new Vector3d(0, 0, 1), v[0]);
+        Host.Near(Q + new Vector3d(0, 1, 0), v[1]);
     }
 
     [Fact]
@@ -61,7 +58,7 @@ public class AnchorTests
         anchor.ExpireSolution(true);
 
         Assert.Same(goal, anchor.Anchors.Single());
-        Near(Q, solver.Out<Point3d>(1).Single());
+        Host.Near(Q, solver.Out<Point3d>(1).Single());
 
         var indexed = new AnchorComponent();
         indexed.Set(0, P);
@@ -70,7 +67,7 @@ public class AnchorTests
         doc.AddObject(indexed, true);
 
         Assert.Empty(indexed.Anchors);
-        Near((P + Q) / 2, solver.Out<Point3d>(1).Single());
+        Host.Near((P + Q) / 2, solver.Out<Point3d>(1).Single());
     }
 
     [Fact]

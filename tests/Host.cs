@@ -41,6 +41,9 @@ static class Host
         return messages;
     }
 
+    public static void Near(Point3d expected, Point3d actual, double tolerance = 1e-9) =>
+        Xunit.Assert.True(expected.DistanceTo(actual) < tolerance, $"expected {expected}, got {actual}");
+
     public static List<T> Out<T>(this GH_Component c, int output) =>
         c.Params.Output[output].VolatileData.AllData(true).Select(g => (T)g.ScriptVariable()).ToList();
 }

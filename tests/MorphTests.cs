@@ -8,9 +8,6 @@ using Xunit;
 
 public class MorphTests
 {
-    static void Near(Point3d expected, Point3d actual, double tolerance = 1e-9) =>
-        Assert.True(expected.DistanceTo(actual) < tolerance, $"expected {expected}, got {actual}");
-
     static object Moebius(object geometry, double t = Math.PI / 4, bool fix = false)
     {
         var morph = new MoebiusTransform();
@@ -24,10 +21,10 @@ public class MorphTests
     [Fact]
     public void Moebius_keeps_points_on_the_circle_moves_others_and_comes_back_after_a_full_turn()
     {
-        Near(new Point3d(1, 0, 0), (Point3d)Moebius(new Point3d(1, 0, 0)));
-        Near(new Point3d(0, -1, 0), (Point3d)Moebius(new Point3d(0, -1, 0)));
-        Near(new Point3d(0, 0, Math.Tan(Math.PI / 8)), (Point3d)Moebius(Point3d.Origin));
-        Near(new Point3d(0.3, 0.2, 0.5), (Point3d)Moebius(new Point3d(0.3, 0.2, 0.5), 2 * Math.PI));
+        Host.Near(new Point3d(1, 0, 0), (Point3d)Moebius(new Point3d(1, 0, 0)));
+        Host.Near(new Point3d(0, -1, 0), (Point3d)Moebius(new Point3d(0, -1, 0)));
+        Host.Near(new Point3d(0, 0, Math.Tan(Math.PI / 8)), (Point3d)Moebius(Point3d.Origin));
+        Host.Near(new Point3d(0.3, 0.2, 0.5), (Point3d)Moebius(new Point3d(0.3, 0.2, 0.5), 2 * Math.PI));
     }
 
     [Fact]
@@ -40,28 +37,28 @@ public class MorphTests
 
         var arc = new Arc(new Point3d(1, 0, 0), new Point3d(0, 0.5, 0.5), new Point3d(-1, 0, 0));
         var outArc = (Arc)Moebius(arc);
-        Near(hyperturn.MorphPoint(arc.StartPoint), outArc.StartPoint);
-        Near(hyperturn.MorphPoint(arc.EndPoint), outArc.EndPoint);
+        Host.Near(hyperturn.MorphPoint(arc.StartPoint), outArc.StartPoint);
+        Host.Near(hyperturn.MorphPoint(arc.EndPoint), outArc.EndPoint);
 
         var throughPole = new Arc(new Point3d(1, 0, 0), new Point3d(0, 0, -1), new Point3d(-1, 0, 0));
         var line = (Line)Moebius(throughPole, Math.PI / 2);
-        Near(new Point3d(1, 0, 0), line.From);
-        Near(new Point3d(-1, 0, 0), line.To);
+        Host.Near(new Point3d(1, 0, 0), line.From);
+        Host.Near(new Point3d(-1, 0, 0), line.To);
 
         var curve = new PolylineCurve(new[] { Point3d.Origin, new Point3d(0.5, 0, 0) });
         var outCurve = (PolylineCurve)Moebius(curve);
-        Near(hyperturn.MorphPoint(new Point3d(0.5, 0, 0)), outCurve.Point(1));
-        Near(new Point3d(0.5, 0, 0), curve.Point(1));
+        Host.Near(hyperturn.MorphPoint(new Point3d(0.5, 0, 0)), outCurve.Point(1));
+        Host.Near(new Point3d(0.5, 0, 0), curve.Point(1));
         var mesh = new Mesh();
         mesh.Vertices.Add(0, 0, 0);
         mesh.Vertices.Add(0.5, 0, 0);
         mesh.Vertices.Add(0, 0.5, 0);
         mesh.Faces.AddFace(0, 1, 2);
-        Near(hyperturn.MorphPoint(Point3d.Origin), ((Mesh)Moebius(mesh)).Vertices[0]);
-        Near(Point3d.Origin, mesh.Vertices[0]);
+        Host.Near(hyperturn.MorphPoint(Point3d.Origin), ((Mesh)Moebius(mesh)).Vertices[0]);
+        Host.Near(Point3d.Origin, mesh.Vertices[0]);
 
         double z = (Math.Tan(Math.PI / 8) - 1) * Math.Cos(Math.PI / 4);
-        Near(new Point3d(0, 0, z), (Point3d)Moebius(Point3d.Origin, fix: true));
+        Host.Near(new Point3d(0, 0, z), (Point3d)Moebius(Point3d.Origin, fix: true));
     }
 
     /// <summary>Two unit quads side by side and a triangle beside them, flat at Z = 0.</summary>
@@ -95,12 +92,12 @@ public class MorphTests
         var result = MorphToMesh(TriQuadMesh(), inSquare, inTriangle);
 
         Assert.Equal(3, result.Count);
-        Near(new Point3d(0, 0, 0), result[0].Point(0));
-        Near(new Point3d(0.5, 0.5, 0.5), result[0].Point(1));
-        Near(new Point3d(1, 0, 0), result[1].Point(0));
-        Near(new Point3d(1.5, 0.5, 0.5), result[1].Point(1));
-        Near(new Point3d(2, 0, 0), result[2].Point(0));
-        Near(new Point3d(7.0 / 3, 0.5, 1), result[2].Point(1));
+        Host.Near(new Point3d(0, 0, 0), result[0].Point(0));
+        Host.Near(new Point3d(0.5, 0.5, 0.5), result[0].Point(1));
+        Host.Near(new Point3d(1, 0, 0), result[1].Point(0));
+        Host.Near(new Point3d(1.5, 0.5, 0.5), result[1].Point(1));
+        Host.Near(new Point3d(2, 0, 0), result[2].Point(0));
+        Host.Near(new Point3d(7.0 / 3, 0.5, 1), result[2].Point(1));
     }
 
     [Fact]
@@ -117,8 +114,8 @@ public class MorphTests
 
         var result = MorphToMesh(pentagon, atVertex, new[] { new Point3d(3, 0, 0), new Point3d(8, 0, 0) });
 
-        Near(pentagon.Vertices[4], result.Single().Point(0));
-        Near(Point3d.Origin, result.Single().Point(1), 1e-6);
+        Host.Near(pentagon.Vertices[4], result.Single().Point(0));
+        Host.Near(Point3d.Origin, result.Single().Point(1), 1e-6);
         Assert.Empty(MorphToMesh(null, atVertex));
     }
 }

@@ -12,9 +12,6 @@ public class SolverTests
 {
     static readonly Point3d A = new Point3d(0, 0, 0), B = new Point3d(1, 0, 0), C = new Point3d(0, 1, 0);
 
-    static void Near(Point3d expected, Point3d actual, double tolerance = 1e-9) =>
-        Assert.True(expected.DistanceTo(actual) < tolerance, $"expected {expected}, got {actual}");
-
     [Fact]
     public void Solver_moves_particles_to_anchor_targets_and_mirrors_goal_branches()
     {
@@ -46,18 +43,18 @@ public class SolverTests
         solver.Wire(0, anchors);
         var doc = Host.Place(anchors, solver);
         Assert.Equal(new[] { "Running", "Converged" }, doc.Run(solver));
-        Near(B, solver.Out<Point3d>(1).Single());
+        Host.Near(B, solver.Out<Point3d>(1).Single());
 
         solver.Set(1, true);
         Assert.Equal("Reset", doc.Run(solver).Single());
         Assert.Equal(0, solver.Out<int>(0).Single());
-        Near(A, solver.Out<Point3d>(1).Single());
+        Host.Near(A, solver.Out<Point3d>(1).Single());
 
         solver.Set(1, false);
         solver.Set(4, false);
         solver.ExpireSolution(true);
         Assert.Equal("Paused", solver.Message);
-        Near(A, solver.Out<Point3d>(1).Single());
+        Host.Near(A, solver.Out<Point3d>(1).Single());
 
         solver.Set(4, true);
         GH_Document.EscapeKeyDown = true;
@@ -99,10 +96,10 @@ public class SolverTests
         var messages = Host.Place(soft, hard, solver).Run(solver);
 
         Assert.Equal("Converged", messages.Last());
-        Near(C, solver.Out<Point3d>(1).Single());
+        Host.Near(C, solver.Out<Point3d>(1).Single());
         var o = solver.Params.Output[2].VolatileData;
         Assert.Equal(1, o.PathCount);
-        Near(C, solver.Out<Point3d>(2).Single());
+        Host.Near(C, solver.Out<Point3d>(2).Single());
     }
 
     [Fact]
@@ -128,10 +125,10 @@ public class SolverTests
         var plain = Run(0, 1);
         var bouncy = Run(0.9, 10);
 
-        Near(B, plain.first);
+        Host.Near(B, plain.first);
         Assert.Equal(1, plain.firstI);
         Assert.Equal(10, bouncy.firstI);
         Assert.True(bouncy.first.DistanceTo(B) > 0.01, "momentum carries the particle past its target");
-        Near(B, bouncy.last, 1e-6);
+        Host.Near(B, bouncy.last, 1e-6);
     }
 }

@@ -100,7 +100,6 @@ namespace Grasshopper.Kernel
             internal GH_ParamManager(GH_Component owner, List<IGH_Param> list) { this.owner = owner; this.list = list; }
 
             public IGH_Param this[int index] => list[index];
-            public int ParamCount => list.Count;
 
             protected int Add<P>(string name, string nickname, string description, GH_ParamAccess access, params object[] defaults) where P : IGH_Param, new()
             {

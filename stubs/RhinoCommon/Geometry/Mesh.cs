@@ -193,11 +193,8 @@ namespace Rhino.Geometry
         public static MeshNgon Create(IList<int> ngonVertexIndexList, IList<int> ngonFaceIndexList) =>
             new MeshNgon(ngonVertexIndexList.Select(i => (uint)i).ToArray(), ngonFaceIndexList.Select(i => (uint)i).ToArray());
 
-        public int BoundaryVertexCount => boundary.Length;
-        public int FaceCount => faces.Length;
         /// <summary>A copy of the boundary vertex indices, which the caller may change freely.</summary>
         public uint[] BoundaryVertexIndexList() => (uint[])boundary.Clone();
-        public uint[] FaceIndexList() => (uint[])faces.Clone();
     }
 
     public class MeshNgonList : List<MeshNgon>

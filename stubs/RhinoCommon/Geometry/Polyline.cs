@@ -125,13 +125,11 @@ namespace Rhino.Geometry
         readonly Polyline points = new Polyline();
 
         internal override Polyline Points => points;
-        public int SegmentCount { get; private set; }
 
         /// <summary>Adds the curve at the end; its start is taken to be this curve's end.</summary>
         public bool Append(Curve curve)
         {
             points.AddRange(points.Count == 0 ? curve.Points : curve.Points.Skip(1));
-            SegmentCount++;
             return true;
         }
 
@@ -139,7 +137,6 @@ namespace Rhino.Geometry
         {
             var copy = new PolyCurve();
             copy.points.AddRange(points);
-            copy.SegmentCount = SegmentCount;
             return copy;
         }
     }
@@ -151,6 +148,5 @@ namespace Rhino.Geometry
         public double T1 { get; set; }
         public Interval(double t0, double t1) { T0 = t0; T1 = t1; }
         public double this[int index] => index == 0 ? T0 : T1;
-        public double Length => T1 - T0;
     }
 }

@@ -13,8 +13,6 @@ namespace Rhino.Geometry
 
         public double this[int row, int column] => m == null ? (row == column ? 1 : 0) : m[row, column];
 
-        public static Transform Identity => new Transform(new double[,] { { 1, 0, 0, 0 }, { 0, 1, 0, 0 }, { 0, 0, 1, 0 }, { 0, 0, 0, 1 } });
-
         public static Transform Translation(Vector3d motion) =>
             new Transform(new double[,] { { 1, 0, 0, motion.X }, { 0, 1, 0, motion.Y }, { 0, 0, 1, motion.Z }, { 0, 0, 0, 1 } });
 

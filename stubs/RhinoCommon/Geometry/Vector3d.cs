@@ -20,7 +20,6 @@ namespace Rhino.Geometry
         public static Vector3d XAxis => new Vector3d(1, 0, 0);
         public static Vector3d YAxis => new Vector3d(0, 1, 0);
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
-        public static Vector3d Unset => new Vector3d(RhinoMath.UnsetValue, RhinoMath.UnsetValue, RhinoMath.UnsetValue);
 
         public double SquareLength => X * X + Y * Y + Z * Z;
         public double Length => Math.Sqrt(SquareLength);
@@ -69,7 +68,6 @@ namespace Rhino.Geometry
             return true;
         }
 
-        public static double Multiply(Vector3d a, Vector3d b) => a * b;
         public static Vector3d CrossProduct(Vector3d a, Vector3d b) =>
             new Vector3d(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
 

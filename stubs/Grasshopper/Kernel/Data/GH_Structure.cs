@@ -35,7 +35,6 @@ namespace Grasshopper.Kernel.Data
         public int PathCount => paths.Count;
         public int DataCount => branches.Sum(b => b.Count);
         public IList<GH_Path> Paths => paths;
-        public IList<List<T>> Branches => branches;
         public List<T> get_Branch(int index) => branches[index];
         IList IGH_Structure.get_Branch(int index) => branches[index];
 

@@ -7,8 +7,6 @@ namespace Grasshopper.Kernel.Types
 {
     public interface IGH_Goo
     {
-        bool IsValid { get; }
-        string TypeName { get; }
         bool CastFrom(object source);
         bool CastTo<Q>(ref Q target);
         object ScriptVariable();
@@ -19,8 +17,6 @@ namespace Grasshopper.Kernel.Types
         protected GH_Goo() { }
         protected GH_Goo(T value) { Value = value; }
         public virtual T Value { get; set; }
-        public virtual bool IsValid => Value != null;
-        public virtual string TypeName => typeof(T).Name;
 
         public virtual bool CastFrom(object source)
         {
@@ -68,7 +64,6 @@ namespace Grasshopper.Kernel.Types
     {
         public GH_Point() { }
         public GH_Point(Point3d value) : base(value) { }
-        public override bool IsValid => Value.IsValid;
     }
 
     public class GH_Line : GH_GeometricGoo<Line>
