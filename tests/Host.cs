@@ -41,6 +41,17 @@ static class Host
         return messages;
     }
 
+    /// <summary>A flat grid of n × n unit quads at Z = 0.</summary>
+    public static Mesh Grid(int n)
+    {
+        var m = new Mesh();
+        for (int j = 0; j <= n; j++)
+            for (int i = 0; i <= n; i++) m.Vertices.Add(i, j, 0);
+        for (int j = 0; j < n; j++)
+            for (int i = 0; i < n; i++) m.Faces.AddFace(j * (n + 1) + i, j * (n + 1) + i + 1, (j + 1) * (n + 1) + i + 1, (j + 1) * (n + 1) + i);
+        return m;
+    }
+
     public static void Near(Point3d expected, Point3d actual, double tolerance = 1e-9) =>
         Xunit.Assert.True(expected.DistanceTo(actual) < tolerance, $"expected {expected}, got {actual}");
 

@@ -8,11 +8,7 @@ public class KPlanktonTests
     /// <summary>A flat n × n grid of unit squares, each split into two triangles.</summary>
     static KPlanktonMesh Grid(int n)
     {
-        var m = new Mesh();
-        for (int j = 0; j <= n; j++)
-            for (int i = 0; i <= n; i++) m.Vertices.Add(i, j, 0);
-        for (int j = 0; j < n; j++)
-            for (int i = 0; i < n; i++) m.Faces.AddFace(j * (n + 1) + i, j * (n + 1) + i + 1, (j + 1) * (n + 1) + i + 1, (j + 1) * (n + 1) + i);
+        var m = Host.Grid(n);
         m.Faces.ConvertQuadsToTriangles();
         return m.ToKPlanktonMesh();
     }

@@ -8,17 +8,6 @@ using Xunit;
 
 public class RemeshTests
 {
-    /// <summary>A flat grid of n × n unit quads at Z = 0.</summary>
-    static Mesh Grid(int n)
-    {
-        var m = new Mesh();
-        for (int j = 0; j <= n; j++)
-            for (int i = 0; i <= n; i++) m.Vertices.Add(i, j, 0);
-        for (int j = 0; j < n; j++)
-            for (int i = 0; i < n; i++) m.Faces.AddFace(j * (n + 1) + i, j * (n + 1) + i + 1, (j + 1) * (n + 1) + i + 1, (j + 1) * (n + 1) + i);
-        return m;
-    }
-
     static TriRemesh Remesh(object geometry, double? length = null, bool? sharp = null, params object[] features)
     {
         var remesh = new TriRemesh();
@@ -50,7 +39,7 @@ public class RemeshTests
     [Fact]
     public void TriRemesh_turns_a_quad_grid_into_triangles_of_the_asked_length_on_it_keeping_the_outline()
     {
-        var remesh = Remesh(Grid(10), 0.5);
+        var remesh = Remesh(Host.Grid(10), 0.5);
 
         var t = remesh.Out<Mesh>(0).Single();
         var lengths = EdgeLengths(t);
@@ -84,10 +73,10 @@ public class RemeshTests
         Assert.Equal(8, area, 6);
         Assert.All(filled.Vertices, v => Assert.True(v.X > -1e-9 && v.X < 4 + 1e-9 && v.Y > -1e-9 && v.Y < 2 + 1e-9));
 
-        Assert.InRange(EdgeLengths(Remesh(Grid(10)).Out<Mesh>(0).Single()).Average(), 0.9 * Math.Sqrt(200) / 30, 1.1 * Math.Sqrt(200) / 30);
+        Assert.InRange(EdgeLengths(Remesh(Host.Grid(10)).Out<Mesh>(0).Single()).Average(), 0.9 * Math.Sqrt(200) / 30, 1.1 * Math.Sqrt(200) / 30);
 
         var feature = new Point3d(3, 4, 0);
-        Assert.Contains(Remesh(Grid(10), 0.5, null, feature).Out<Mesh>(0).Single().Vertices, v => v.DistanceTo(feature) < 1e-9);
+        Assert.Contains(Remesh(Host.Grid(10), 0.5, null, feature).Out<Mesh>(0).Single().Vertices, v => v.DistanceTo(feature) < 1e-9);
     }
 
     /// <summary>Whether every edge, with vertices at one position taken as one, bounds exactly two faces.</summary>
@@ -141,7 +130,7 @@ public class RemeshTests
     [Fact]
     public void TriRemesh_on_a_SubD_remeshes_its_control_net()
     {
-        var t = Remesh(SubD.CreateFromMesh(Grid(10)), 0.5).Out<Mesh>(0).Single();
+        var t = Remesh(SubD.CreateFromMesh(Host.Grid(10)), 0.5).Out<Mesh>(0).Single();
 
         Assert.All(t.Vertices, v => Assert.True(Math.Abs(v.Z) < 1e-9 && v.X > -1e-9 && v.X < 10 + 1e-9 && v.Y > -1e-9 && v.Y < 10 + 1e-9));
         Assert.Equal(100, t.Faces.Sum(f => Vector3d.CrossProduct(t.Vertices[f.B] - t.Vertices[f.A], t.Vertices[f.C] - t.Vertices[f.A]).Length / 2), 6);
