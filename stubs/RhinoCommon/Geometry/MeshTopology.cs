@@ -204,8 +204,7 @@ namespace Rhino.Geometry
             var ring = around.SelectMany(Beside).Distinct().ToList();
             if (!sorted || ring.Count == 0) return ring.ToArray();
             // Start where the ring is open (a neighbour on one face only), else anywhere.
-            int start = ring.FirstOrDefault(n => around.Count(f => Beside(f).Contains(n)) == 1);
-            if (!ring.Contains(start) || around.Count(f => Beside(f).Contains(start)) != 1) start = ring[0];
+            int start = ring.Where(n => around.Count(f => Beside(f).Contains(n)) == 1).DefaultIfEmpty(ring[0]).First();
             var order = new List<int> { start };
             var used = new HashSet<int[]>();
             while (true)
