@@ -77,6 +77,9 @@ public class FuseTests
         Assert.Equal(rough.Length, smooth.Length);
         Assert.Contains(smooth, p => !rough.Contains(p));
         Assert.Contains(smooth, p => p == new Point3d(3, 2.5, 2.5));
+        var net = Fuse(0, new Vector3d(1, 0.5, 0.5), 4).net;
+        Assert.All(net.Vertices, p => Assert.True(p.IsValid, $"{p} is not a point"));
+        Assert.Equal(net.Vertices.Count, Used(net).Length);
 
         Assert.Empty(Fuse(0, new Vector3d(5, 0, 0)).net.Faces);
     }

@@ -49,6 +49,9 @@ public class MorphTests
         var outCurve = (PolylineCurve)Moebius(curve);
         Host.Near(hyperturn.MorphPoint(new Point3d(0.5, 0, 0)), outCurve.Point(1));
         Host.Near(new Point3d(0.5, 0, 0), curve.Point(1));
+        var segment = (PolylineCurve)Moebius(new Line(Point3d.Origin, new Point3d(0.5, 0, 0)));
+        Host.Near(hyperturn.MorphPoint(Point3d.Origin), segment.Point(0));
+        Host.Near(hyperturn.MorphPoint(new Point3d(0.5, 0, 0)), segment.Point(1));
         var mesh = new Mesh();
         mesh.Vertices.Add(0, 0, 0);
         mesh.Vertices.Add(0.5, 0, 0);
@@ -72,14 +75,15 @@ public class MorphTests
         return m;
     }
 
-    static List<PolylineCurve> MorphToMesh(Mesh mesh, params Point3d[][] curves)
+    /// <summary>Morphs the pieces, a point array as the curve through its points, and returns the pieces out.</summary>
+    static List<T> MorphToMesh<T>(Mesh mesh, params object[] pieces)
     {
         var morph = new MorphToMesh();
-        morph.Set(0, curves.Select(c => (object)new PolylineCurve(c)).ToArray());
+        morph.Set(0, pieces.Select(p => p is Point3d[] c ? new PolylineCurve(c) : p).ToArray());
         if (mesh != null) morph.Set(1, mesh);
         Host.Place(morph).NewSolution(false);
         Assert.Equal(Enumerable.Range(3, 6), morph.Out<PolylineCurve>(1).Select(p => p.PointCount - 1));
-        return morph.Out<PolylineCurve>(0);
+        return morph.Out<T>(0);
     }
 
     [Fact]
@@ -89,7 +93,7 @@ public class MorphTests
         var inSquare = new[] { new Point3d(10 + r, -r, 0), new Point3d(10, 0, 0.5) };
         var inTriangle = new[] { new Point3d(4 * Math.Cos(Math.PI / 6), -2, 0), new Point3d(0, 0, 1) };
 
-        var result = MorphToMesh(TriQuadMesh(), inSquare, inTriangle);
+        var result = MorphToMesh<PolylineCurve>(TriQuadMesh(), inSquare, inTriangle);
 
         Assert.Equal(3, result.Count);
         Host.Near(new Point3d(0, 0, 0), result[0].Point(0));
@@ -98,6 +102,13 @@ public class MorphTests
         Host.Near(new Point3d(1.5, 0.5, 0.5), result[1].Point(1));
         Host.Near(new Point3d(2, 0, 0), result[2].Point(0));
         Host.Near(new Point3d(7.0 / 3, 0.5, 1), result[2].Point(1));
+
+        var pointAndLine = MorphToMesh<object>(TriQuadMesh(), new Point3d(10, 0, 0.5), new Line(inSquare[0], inSquare[1]));
+        Assert.Equal(4, pointAndLine.Count);
+        Host.Near(new Point3d(0.5, 0.5, 0.5), (Point3d)pointAndLine[0]);
+        Host.Near(new Point3d(1.5, 0.5, 0.5), (Point3d)pointAndLine[1]);
+        Host.Near(new Point3d(0, 0, 0), ((PolylineCurve)pointAndLine[2]).Point(0));
+        Host.Near(new Point3d(1.5, 0.5, 0.5), ((PolylineCurve)pointAndLine[3]).Point(1));
     }
 
     [Fact]
@@ -112,10 +123,10 @@ public class MorphTests
         double a = Math.PI / 5 - Math.PI / 2;
         var atVertex = new[] { new Point3d(20 + 4 * Math.Cos(a), 4 * Math.Sin(a), 0), new Point3d(20, 0, 0) };
 
-        var result = MorphToMesh(pentagon, atVertex, new[] { new Point3d(3, 0, 0), new Point3d(8, 0, 0) });
+        var result = MorphToMesh<PolylineCurve>(pentagon, atVertex, new[] { new Point3d(3, 0, 0), new Point3d(8, 0, 0) });
 
         Host.Near(pentagon.Vertices[4], result.Single().Point(0));
         Host.Near(Point3d.Origin, result.Single().Point(1), 1e-6);
-        Assert.Empty(MorphToMesh(null, atVertex));
+        Assert.Empty(MorphToMesh<PolylineCurve>(null, atVertex));
     }
 }

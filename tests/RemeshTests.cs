@@ -90,8 +90,34 @@ public class RemeshTests
         return Edges(welded).Values.All(n => n == 2);
     }
 
+    /// <summary>A closed convex polyhedron: its corners and the corner loops of its faces, facing out.</summary>
+    static Mesh Polyhedron(Point3d[] corners, params int[][] faces)
+    {
+        var m = new Mesh();
+        m.Vertices.AddVertices(corners);
+        foreach (var f in faces) m.Faces.AddFace(f[0], f[1], f[2], f[f.Length - 1]);
+        return m;
+    }
+
+    /// <summary>Remeshed with Sharp true: a closed triangle mesh on the polyhedron's faces that keeps its corners.</summary>
+    static void RemeshedOnto(object geometry, Mesh polyhedron, double length)
+    {
+        var t = Remesh(geometry, length, true).Out<Mesh>(0).Single();
+        Assert.True(IsClosed(t));
+        Assert.All(t.Faces, f => Assert.True(f.IsTriangle));
+        double Above(MeshFace f, Point3d v)
+        {
+            Point3d a = polyhedron.Vertices[f.A];
+            var n = Vector3d.CrossProduct(polyhedron.Vertices[f.B] - a, polyhedron.Vertices[f.C] - a);
+            n.Unitize();
+            return (v - a) * n;
+        }
+        Assert.All(t.Vertices, v => Assert.InRange(polyhedron.Faces.Max(f => Above(f, v)), -1e-6, 1e-6));
+        Assert.All(polyhedron.Vertices, c => Assert.Contains(t.Vertices, v => v.DistanceTo(c) < 1e-9));
+    }
+
     [Fact]
-    public void TriRemesh_on_a_box_Brep_keeps_its_twelve_edges_as_creases_and_its_corners()
+    public void TriRemesh_on_a_box_Brep_keeps_its_twelve_edges_as_creases_and_its_corners_and_a_prism_Brep_closes()
     {
         var box = Brep.CreateFromBox(new BoundingBox(new Point3d(0, 0, 0), new Point3d(4, 4, 4)));
         var remesh = Remesh(box, 0.5);
@@ -112,6 +138,10 @@ public class RemeshTests
         Assert.All(creases, l => Assert.True(OnBoxEdge(l.From) && OnBoxEdge(l.To)));
 
         Assert.Empty(Remesh(box, 0.5, false).Out<Line>(2));
+
+        var prism = Polyhedron(new[] { new Point3d(0, 0, 0), new Point3d(2, 0, 0), new Point3d(1, 1.5, 0), new Point3d(0, 0, 3), new Point3d(2, 0, 3), new Point3d(1, 1.5, 3) },
+            new[] { 0, 2, 1 }, new[] { 3, 4, 5 }, new[] { 0, 1, 4, 3 }, new[] { 1, 2, 5, 4 }, new[] { 2, 0, 3, 5 });
+        RemeshedOnto(SubD.CreateFromMesh(prism).ToBrep(SubDToBrepOptions.DefaultPacked), prism, 0.3);
     }
 
     [Fact]
@@ -135,5 +165,9 @@ public class RemeshTests
         Assert.All(t.Vertices, v => Assert.True(Math.Abs(v.Z) < 1e-9 && v.X > -1e-9 && v.X < 10 + 1e-9 && v.Y > -1e-9 && v.Y < 10 + 1e-9));
         Assert.Equal(100, t.Faces.Sum(f => Vector3d.CrossProduct(t.Vertices[f.B] - t.Vertices[f.A], t.Vertices[f.C] - t.Vertices[f.A]).Length / 2), 6);
         Assert.InRange(EdgeLengths(t).Average(), 0.45, 0.55);
+
+        var pyramid = Polyhedron(new[] { new Point3d(0, 0, 0), new Point3d(2, 0, 0), new Point3d(2, 2, 0), new Point3d(0, 2, 0), new Point3d(1, 1, 1.6) },
+            new[] { 0, 3, 2, 1 }, new[] { 0, 1, 4 }, new[] { 1, 2, 4 }, new[] { 2, 3, 4 }, new[] { 3, 0, 4 });
+        RemeshedOnto(SubD.CreateFromMesh(pyramid), pyramid, 0.3);
     }
 }

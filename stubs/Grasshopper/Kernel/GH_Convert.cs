@@ -30,8 +30,12 @@ namespace Grasshopper.Kernel
             }
         }
 
-        /// <summary>The geometry that a value or its goo holds; null for anything else.</summary>
-        public static GeometryBase ToGeometryBase(object data) => (data is IGH_Goo goo ? goo.ScriptVariable() : data) as GeometryBase;
+        /// <summary>The geometry that a value or its goo holds (a point's goo a Point, a line's a curve); null for anything else.</summary>
+        public static GeometryBase ToGeometryBase(object data)
+        {
+            GeometryBase g = data as GeometryBase;
+            return data is IGH_Goo goo && !goo.CastTo(ref g) ? null : g;
+        }
 
         /// <summary>The typed goo for a known type, a GH_ObjectWrapper for anything else.</summary>
         public static IGH_Goo ToGoo(object data)

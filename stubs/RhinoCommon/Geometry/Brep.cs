@@ -130,7 +130,16 @@ namespace Rhino.Geometry
     {
         internal Mesh ControlNet { get; private set; }
 
-        public static SubD CreateFromMesh(Mesh mesh) => mesh == null ? null : new SubD { ControlNet = mesh.DuplicateMesh() };
+        /// <summary>The SubD whose control net is the mesh's faces, with only the vertices they use.</summary>
+        public static SubD CreateFromMesh(Mesh mesh)
+        {
+            if (mesh == null) return null;
+            var net = new Mesh();
+            var at = new Dictionary<int, int>();
+            int Use(int v) => at.TryGetValue(v, out int i) ? i : (at[v] = net.Vertices.Add(mesh.Vertices[v].X, mesh.Vertices[v].Y, mesh.Vertices[v].Z));
+            foreach (var f in mesh.Faces) net.Faces.AddFace(Use(f.A), Use(f.B), Use(f.C), Use(f.D));
+            return new SubD { ControlNet = net };
+        }
 
         public override DocObjects.ObjectType ObjectType => DocObjects.ObjectType.SubD;
         public override GeometryBase Duplicate() => CreateFromMesh(ControlNet);
@@ -149,12 +158,45 @@ namespace Rhino.Geometry
 
         /// <summary>
         /// One triangle mesh per Brep face, with no edge longer than MaximumEdgeLength: a quad face
-        /// as a grid, any other as its corner fan, each triangle split evenly. Points on a Brep
-        /// edge are computed from the edge alone, so neighbouring faces meet at the same points.
+        /// as a grid, any other as its corner fan, each triangle split evenly. A grid divides
+        /// opposite sides alike and a fan all its sides and diagonals alike, so these ties run on
+        /// across the faces that share an edge, and each tied set of edges takes the largest count
+        /// that one of its faces asks. Points on an edge are then computed from the edge alone, so
+        /// the two faces of every edge meet at all of its points.
         /// </summary>
         public static Mesh[] CreateFromBrep(Brep brep, MeshingParameters meshingParameters)
         {
             double max = meshingParameters.MaximumEdgeLength;
+            var tiedTo = new Dictionary<(int, int), (int, int)>();
+            var parts = new Dictionary<(int, int), int>();
+            (int, int) Root(int a, int b)
+            {
+                var e = a < b ? (a, b) : (b, a);
+                while (tiedTo.TryGetValue(e, out var next)) e = next;
+                return e;
+            }
+            int Parts(int a, int b) => parts.TryGetValue(Root(a, b), out int n) ? n : 1;
+            void Tie(int a, int b, int c, int d, double length)
+            {
+                int n = Math.Max(Count(brep, a, b, c, d, length), Math.Max(Parts(a, b), Parts(c, d)));
+                var r = Root(a, b);
+                var s = Root(c, d);
+                if (r != s) tiedTo[s] = r;
+                parts[r] = n;
+            }
+            foreach (var loop in brep.Faces.Select(face => brep.Loop(face.FaceIndex)))
+                if (loop.Length == 4)
+                {
+                    Tie(loop[0], loop[1], loop[3], loop[2], max * Math.Sqrt(0.5));
+                    Tie(loop[0], loop[3], loop[1], loop[2], max * Math.Sqrt(0.5));
+                }
+                else
+                    for (int k = 1; k + 1 < loop.Length; k++)
+                    {
+                        Tie(loop[0], loop[k], loop[k], loop[k + 1], max);
+                        Tie(loop[0], loop[k], loop[k + 1], loop[0], max);
+                    }
+
             return brep.Faces.Select(face =>
             {
                 var loop = brep.Loop(face.FaceIndex);
@@ -166,8 +208,8 @@ namespace Rhino.Geometry
 
                 if (loop.Length == 4)
                 {
-                    int nu = Count(brep, loop[0], loop[1], loop[3], loop[2], max * Math.Sqrt(0.5));
-                    int nv = Count(brep, loop[0], loop[3], loop[1], loop[2], max * Math.Sqrt(0.5));
+                    int nu = Parts(loop[0], loop[1]);
+                    int nv = Parts(loop[0], loop[3]);
                     var grid = new int[nu + 1, nv + 1];
                     for (int i = 0; i <= nu; i++)
                         for (int j = 0; j <= nv; j++)
@@ -190,7 +232,7 @@ namespace Rhino.Geometry
                 for (int k = 1; k + 1 < loop.Length; k++)
                 {
                     int a = loop[0], b = loop[k], c = loop[k + 1];
-                    int n = new[] { Count(brep, a, b, a, b, max), Count(brep, b, c, b, c, max), Count(brep, c, a, c, a, max) }.Max();
+                    int n = Parts(a, b);
                     var rows = new int[n + 1][];
                     for (int i = 0; i <= n; i++)
                     {

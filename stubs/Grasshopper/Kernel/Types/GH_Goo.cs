@@ -51,6 +51,16 @@ namespace Grasshopper.Kernel.Types
             if (Value is GeometryBase g) copy.Value = (T)(object)g.Duplicate();
             return copy;
         }
+
+        /// <summary>The value as a piece of geometry, as the host reads it when GeometryBase is asked for.</summary>
+        protected virtual GeometryBase Geometry => Value as GeometryBase;
+
+        public override bool CastTo<Q>(ref Q target)
+        {
+            if (base.CastTo(ref target)) return true;
+            if (Geometry is Q q) { target = q; return true; }
+            return false;
+        }
     }
 
     /// <summary>Any object that has no goo of its own, e.g. a solver goal.</summary>
@@ -64,12 +74,14 @@ namespace Grasshopper.Kernel.Types
     {
         public GH_Point() { }
         public GH_Point(Point3d value) : base(value) { }
+        protected override GeometryBase Geometry => new Point(Value);
     }
 
     public class GH_Line : GH_GeometricGoo<Line>
     {
         public GH_Line() { }
         public GH_Line(Line value) : base(value) { }
+        protected override GeometryBase Geometry => new PolylineCurve(new[] { Value.From, Value.To });
     }
 
     public class GH_Circle : GH_GeometricGoo<Circle>
