@@ -151,14 +151,23 @@ public class GoalTests
         frameB.Origin = new Point3d(3, 1, 0.5);
         var faceA = new Plane(new Point3d(0.5, 0, 0), Vector3d.YAxis, Vector3d.ZAxis);
         var faceB = new Plane(frameB.Origin - frameB.XAxis * 0.5, frameB.YAxis, -frameB.ZAxis);
+        // Also from faces parallel the wrong way round: both facing up, or facing each other with Flip.
+        var upright = Plane.WorldXY;
+        upright.Origin = new Point3d(3, 1, 0.5);
+        var top = new Plane(new Point3d(0, 0, 0.5), Vector3d.XAxis, Vector3d.YAxis);
 
-        foreach (bool flip in new[] { false, true })
+        foreach (var (turnedB, planeA, planeB, flip) in new[]
+        {
+            (frameB, faceA, faceB, false), (frameB, faceA, faceB, true),
+            (upright, top, new Plane(new Point3d(3, 1, 1), Vector3d.XAxis, Vector3d.YAxis), false),
+            (upright, top, new Plane(new Point3d(3, 1, 0), Vector3d.YAxis, Vector3d.XAxis), true),
+        })
         {
             var align = new AlignFacesComponent();
             align.Set(0, frameA);
-            align.Set(1, frameB);
-            align.Set(2, faceA);
-            align.Set(3, faceB);
+            align.Set(1, turnedB);
+            align.Set(2, planeA);
+            align.Set(3, planeB);
             align.Set(4, flip);
             var solver = new KangarooGH3();
             solver.Wire(0, align);

@@ -31,9 +31,17 @@ public class MorphTests
     public void Moebius_maps_circles_arcs_curves_and_meshes_and_FixSphere_shifts_and_scales()
     {
         var hyperturn = new MoebiusTransform.Hyperturn(Math.PI / 4, new Circle(1), 0, false);
-        var circle = new Circle(new Point3d(0.2, 0, 0.1), 0.5);
-        var outCircle = (Circle)Moebius(circle);
-        Assert.Equal(outCircle.Radius, outCircle.Center.DistanceTo(hyperturn.MorphPoint(circle.PointAt(2.5))), 9);
+        var tilted = new Circle(new Plane(new Point3d(0.2, 0, 0.1), new Vector3d(1, 0, 1), Vector3d.YAxis), 0.5);
+        foreach (var circle in new[] { new Circle(1), new Circle(1 / 0.666), new Circle(3.003003), tilted })
+        {
+            var outCircle = (Circle)Moebius(circle);
+            for (int k = 0; k < 8; k++)
+            {
+                var p = hyperturn.MorphPoint(circle.PointAt(k * Math.PI / 4));
+                Assert.Equal(outCircle.Radius, outCircle.Center.DistanceTo(p), 6);
+                Assert.Equal(0, (p - outCircle.Center) * outCircle.Plane.Normal, 6);
+            }
+        }
 
         var arc = new Arc(new Point3d(1, 0, 0), new Point3d(0, 0.5, 0.5), new Point3d(-1, 0, 0));
         var outArc = (Arc)Moebius(arc);

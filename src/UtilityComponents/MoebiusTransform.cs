@@ -60,7 +60,7 @@ namespace Kangaroo2Component.UtilityComponents
                         Circle c = ghc.Value;
                         // A Möbius map sends circles to circles, so three morphed points around
                         // the circumference rebuild the result exactly.
-                        DA.SetData(0,new Circle(hyperturn.MorphPoint(c.PointAt(0)),hyperturn.MorphPoint(c.PointAt(0.333 * c.Circumference)), hyperturn.MorphPoint(c.PointAt(0.666 * c.Circumference))));
+                        DA.SetData(0,new Circle(hyperturn.MorphPoint(c.PointAt(0)),hyperturn.MorphPoint(c.PointAt(0.333 * 2 * Math.PI)), hyperturn.MorphPoint(c.PointAt(0.666 * 2 * Math.PI))));
                         return;
                     }
                     else

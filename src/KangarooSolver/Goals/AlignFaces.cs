@@ -39,8 +39,10 @@ namespace KangarooSolver.Goals
         public override void Calculate(List<Particle> p)
         {
             Plane a = Face(localA, p[PIndex[0]]), b = Face(localB, p[PIndex[1]]);
-            // The normal both faces turn to: between A's and B's (or B's reversed).
+            // The normal both faces turn to: between A's and B's (or B's reversed). When those two
+            // are opposite, no direction lies between them, and both turn a quarter turn to A's X axis.
             var target = Flip ? a.Normal + b.Normal : a.Normal - b.Normal;
+            if (target.IsTiny(1e-9)) target = a.XAxis;
             target.Unitize();
             var targetB = Flip ? target : -target;
             Torque[0] = Turn(a.Normal, target);
