@@ -68,6 +68,11 @@ public class AnchorTests
 
         Assert.Empty(indexed.Anchors);
         Host.Near((P + Q) / 2, solver.Out<Point3d>(1).Single());
+
+        var gap = new AnchorComponent();
+        gap.Set(0, P, null, Q);
+        Host.Place(gap).NewSolution(false);
+        Assert.Equal(2, gap.Params.Output[0].VolatileDataCount);
     }
 
     [Fact]
@@ -103,5 +108,10 @@ public class AnchorTests
         xyz.Set(0, P);
         xyz.ExpireSolution(true);
         Assert.Single(xyz.GoalList);
+
+        var gap = new AnchorXYZComponent();
+        gap.Set(0, P, null, Q);
+        Host.Place(gap).NewSolution(false);
+        Assert.Equal(2, gap.Params.Output[0].VolatileDataCount);
     }
 }

@@ -84,6 +84,13 @@ public class GoalTests
         angle.Set(1, Ray(90));
         angle.ExpireSolution(true);
         Assert.Single(angle.Angles);
+        foreach (var gap in new GH_Component[] { new AngleComponent(), new AngleSnapComponent(), new ClampAngleComponent() })
+        {
+            gap.Set(0, Ray(0), null, Ray(180));
+            gap.Set(1, Ray(90));
+            Host.Place(gap).NewSolution(false);
+            Assert.Equal(2, gap.Params.Output[0].VolatileDataCount);
+        }
     }
 
     [Fact]

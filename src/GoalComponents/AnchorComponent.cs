@@ -76,9 +76,9 @@ namespace Kangaroo2Component.GoalComponents
                 if (!DA.GetData(1, ref inputI))
                 {
                     var index = DA.Iteration;
-                    // Iterations arrive in order, so adding a single entry makes Anchors[index]
-                    // valid.
-                    if (Anchors.Count < index + 1)
+                    // An empty item clears the list, so entries are added until Anchors[index]
+                    // is valid.
+                    while (Anchors.Count < index + 1)
                     {
                         Anchors.Add(new Anchor(inputP, strength));
                     }

@@ -83,8 +83,8 @@ namespace Kangaroo2Component.GoalComponents
                 {
                     GoalList.Clear(); 
                 }
-                //Add a goal if the list is too short for this iteration
-                if (GoalList.Count < iter + 1)
+                //Add goals while the list is too short for this iteration
+                while (GoalList.Count < iter + 1)
                 {
                     // This only reserves the slot. The new entry has no PIndex, so the branch
                     // below replaces it.

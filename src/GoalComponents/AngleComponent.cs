@@ -82,7 +82,7 @@ namespace Kangaroo2Component.GoalComponents
                 // taken up the list yet, so it is rebuilt from the current inputs.
                 if (index == 0 && Angles.Count > 0 && Angles[index].PIndex == null) { Angles.Clear(); }
                 //If the external Angle list doesn't have enough elements, add them
-                if (Angles.Count < index + 1) 
+                while (Angles.Count < index + 1) 
                 {
                     // This only reserves the slot. It has no PIndex, so the branch below replaces
                     // it.

@@ -79,9 +79,9 @@ namespace Kangaroo2Component.GoalComponents
                 // by the solver, so the list is cleared and rebuilt.
                 var index = DA.Iteration;
 
-                //External list of angle snaps doesn't have enough elements, add a new element
+                //External list of angle snaps doesn't have enough elements, add new elements
                 if (index == 0 && AngleSnaps.Count > 0 && AngleSnaps[index].PIndex == null) { AngleSnaps.Clear(); }
-                if (AngleSnaps.Count < index + 1) 
+                while (AngleSnaps.Count < index + 1) 
                 {
                     // This is a placeholder only. Without a PIndex it is replaced immediately
                     // below.

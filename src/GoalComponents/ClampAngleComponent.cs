@@ -82,7 +82,7 @@ namespace Kangaroo2Component.GoalComponents
                 // not used the list, so it is rebuilt.
                 if (index == 0 && Angles.Count > 0 && Angles[index].PIndex == null) { Angles.Clear(); }
                 //external list of ClampAngles doesn't have enough elements, add some
-                if (Angles.Count < index + 1) 
+                while (Angles.Count < index + 1) 
                 {
                     // This only reserves the slot. It has no PIndex, so the next branch replaces
                     // it.

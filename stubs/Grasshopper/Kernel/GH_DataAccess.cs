@@ -20,7 +20,8 @@ namespace Grasshopper.Kernel
 
     /// <summary>
     /// Item inputs match by the longest list over their flattened data (a shorter one repeats its
-    /// last item); list inputs give one list per branch. Outputs go to the branch that the leading
+    /// last item, and an empty item keeps its place but gives no data); list inputs give one list
+    /// per branch. Outputs go to the branch that the leading
     /// input's current item or list came from.
     /// </summary>
     internal class GH_DataAccess : IGH_DataAccess
@@ -54,7 +55,7 @@ namespace Grasshopper.Kernel
 
         public bool GetData<T>(int index, ref T destination)
         {
-            var items = component.Params.Input[index].VolatileData.AllData(true).ToList();
+            var items = component.Params.Input[index].VolatileData.AllData(false).ToList();
             if (items.Count == 0) return false;
             return Convert(items[System.Math.Min(Iteration, items.Count - 1)], ref destination);
         }
