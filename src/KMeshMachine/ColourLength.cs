@@ -20,7 +20,8 @@ namespace Kangaroo2Component.KMeshMachine
       Point3d p = new Point3d();
       p = 0.5 * (P.Vertices[idx[0]].ToPoint3d() + P.Vertices[idx[1]].ToPoint3d());
       // Length runs from Map.T0 at red 0 to Map.T1 at red 255. Map 0.5 to 2 with red 51 gives 0.5
-      // + 0.2 * 1.5 = 0.8. Only red counts, and the point search reaches at most 100 units.
+      // + 0.2 * 1.5 = 0.8. Only red counts, and the point search reaches at most 100 units: past
+      // that the colour is black, so the length is Map.T0.
       return Map.T0 + (ColorAt(M, M.ClosestMeshPoint(p, 100d)).R/255.0d) * (Map.T1-Map.T0);
     }
 
@@ -57,7 +58,7 @@ namespace Kangaroo2Component.KMeshMachine
           t1 = t2;
           t2 = t3;
         }
-        else if (t2 == -1.0)
+        else if (t2 == 0.0)
         {
           c0 = mesh.VertexColors[f.A];
           c1 = mesh.VertexColors[f.B];
@@ -94,6 +95,7 @@ namespace Kangaroo2Component.KMeshMachine
 
     static Color ColorAt(Mesh mesh, MeshPoint meshPoint)
     {
+      if (meshPoint == null) return Color4f.Black.AsSystemColor();
       return ColorAt(mesh, meshPoint.FaceIndex, meshPoint.T[0], meshPoint.T[1], meshPoint.T[2], meshPoint.T[3]);
     }
   }

@@ -810,8 +810,8 @@ namespace Kangaroo2Component.KMeshMachine
                         double rayA = Rhino.Geometry.Intersect.Intersection.MeshRay(M, ray1);
                         var ray2 = new Ray3d(pts[i], -1 * ray1.Direction);
                         double rayB = Rhino.Geometry.Intersect.Intersection.MeshRay(M, ray2);
-                        if (rayA > 0 && rayA < 0.75 * maxDist && rayA < rayB) { newPts[i] = ray1.PointAt(rayA); return; }
-                        if (rayB > 0 && rayB < 0.75 * maxDist && rayB < rayA) { newPts[i] = ray2.PointAt(rayB); return; }
+                        if (rayA > 0 && rayA < 0.75 * maxDist && (rayB < 0 || rayA < rayB)) { newPts[i] = ray1.PointAt(rayA); return; }
+                        if (rayB > 0 && rayB < 0.75 * maxDist && (rayA < 0 || rayB < rayA)) { newPts[i] = ray2.PointAt(rayB); return; }
 
                         int[] neigh = P.Vertices.GetVertexNeighbours(i);
                         Point3d center = new Point3d();
@@ -883,10 +883,10 @@ namespace Kangaroo2Component.KMeshMachine
                 int l = P.Halfedges[P.Halfedges[P.Halfedges[2 * i].NextHalfedge].NextHalfedge].StartVertex;
                 int r = P.Halfedges[P.Halfedges[P.Halfedges[2 * i + 1].NextHalfedge].NextHalfedge].StartVertex;
 
-                // Any edge next to a crease tagged with an index above 0, or any edge touching an
-                // anchor, uses only the angle test. Crease index 0 does not trigger this branch.
-                if (CreaseE[(int)(P.Halfedges[2 * i].NextHalfedge / 2)] > 0 || CreaseE[(int)(P.Halfedges[2 * i].PrevHalfedge / 2)] > 0 ||
-                    CreaseE[(int)(P.Halfedges[2 * i + 1].NextHalfedge / 2)] > 0 || CreaseE[(int)(P.Halfedges[2 * i + 1].PrevHalfedge / 2)] > 0 ||
+                // Any edge next to a crease (any curve index, 0 included), or any edge touching an
+                // anchor, uses only the angle test.
+                if (CreaseE[(int)(P.Halfedges[2 * i].NextHalfedge / 2)] != -1 || CreaseE[(int)(P.Halfedges[2 * i].PrevHalfedge / 2)] != -1 ||
+                    CreaseE[(int)(P.Halfedges[2 * i + 1].NextHalfedge / 2)] != -1 || CreaseE[(int)(P.Halfedges[2 * i + 1].PrevHalfedge / 2)] != -1 ||
                     AnchorV[s] != -1 || AnchorV[e] != -1 || AnchorV[l] != -1 || AnchorV[r] != -1)
                 {
                     var sP = P.Vertices[s].ToPoint3d();
