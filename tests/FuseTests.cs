@@ -31,10 +31,10 @@ public class FuseTests
         return m;
     }
 
-    static (string message, Mesh net) Fuse(int option, Vector3d shift, int smoothing = 10)
+    static (string message, Mesh net) Fuse(int option, Vector3d shift, int smoothing = 10, Mesh a = null)
     {
         var fuse = new SubDFuse();
-        fuse.Set(0, Box(Point3d.Origin, 2));
+        fuse.Set(0, a ?? Box(Point3d.Origin, 2));
         fuse.Set(1, Box(Point3d.Origin + shift, 2));
         fuse.Set(2, option);
         fuse.Set(3, smoothing);
@@ -72,7 +72,9 @@ public class FuseTests
     [Fact]
     public void Fuse_smooths_the_seam_and_gives_no_faces_for_boxes_that_do_not_meet()
     {
-        var rough = Used(Fuse(0, new Vector3d(1, 0.5, 0.5), 0).net);
+        var input = Box(Point3d.Origin, 2);
+        var rough = Used(Fuse(0, new Vector3d(1, 0.5, 0.5), 0, input).net);
+        Assert.Equal(54, input.Vertices.Count);
         var smooth = Used(Fuse(0, new Vector3d(1, 0.5, 0.5), 10).net);
         Assert.Equal(rough.Length, smooth.Length);
         Assert.Contains(smooth, p => !rough.Contains(p));

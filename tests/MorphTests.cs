@@ -48,6 +48,9 @@ public class MorphTests
         Host.Near(hyperturn.MorphPoint(arc.StartPoint), outArc.StartPoint);
         Host.Near(hyperturn.MorphPoint(arc.EndPoint), outArc.EndPoint);
 
+        var quarter = new Arc(new Circle(1), new Interval(Math.PI, 1.5 * Math.PI));
+        Assert.Equal(Math.PI / 2, ((Arc)Moebius(quarter)).Angle, 6);
+
         var throughPole = new Arc(new Point3d(1, 0, 0), new Point3d(0, 0, -1), new Point3d(-1, 0, 0));
         var line = (Line)Moebius(throughPole, Math.PI / 2);
         Host.Near(new Point3d(1, 0, 0), line.From);
@@ -129,12 +132,14 @@ public class MorphTests
         pentagon.Faces.AddFace(0, 3, 4);
         pentagon.Ngons.AddNgon(MeshNgon.Create(new[] { 0, 1, 2, 3, 4 }, new[] { 0, 1, 2 }));
         double a = Math.PI / 5 - Math.PI / 2;
-        var atVertex = new[] { new Point3d(20 + 4 * Math.Cos(a), 4 * Math.Sin(a), 0), new Point3d(20, 0, 0) };
+        double b = a + 2 * Math.PI / 5;
+        var atVertex = new[] { new Point3d(20 + 4 * Math.Cos(a), 4 * Math.Sin(a), 0), new Point3d(20, 0, 0), new Point3d(20 + 4 * Math.Cos(b), 4 * Math.Sin(b), 0) };
 
         var result = MorphToMesh<PolylineCurve>(pentagon, atVertex, new[] { new Point3d(3, 0, 0), new Point3d(8, 0, 0) });
 
-        Host.Near(pentagon.Vertices[4], result.Single().Point(0));
+        Host.Near(pentagon.Vertices[0], result.Single().Point(0));
         Host.Near(Point3d.Origin, result.Single().Point(1), 1e-6);
+        Host.Near(pentagon.Vertices[1], result.Single().Point(2));
         Assert.Empty(MorphToMesh<PolylineCurve>(null, atVertex));
     }
 }

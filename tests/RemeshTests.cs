@@ -39,7 +39,9 @@ public class RemeshTests
     [Fact]
     public void TriRemesh_turns_a_quad_grid_into_triangles_of_the_asked_length_on_it_keeping_the_outline()
     {
-        var remesh = Remesh(Host.Grid(10), 0.5);
+        var grid = Host.Grid(10);
+        var remesh = Remesh(grid, 0.5);
+        Assert.All(grid.Faces, f => Assert.True(f.IsQuad));
 
         var t = remesh.Out<Mesh>(0).Single();
         var lengths = EdgeLengths(t);

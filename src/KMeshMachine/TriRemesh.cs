@@ -151,7 +151,7 @@ namespace Kangaroo2Component.KMeshMachine
             else if (geoInput.ObjectType == Rhino.DocObjects.ObjectType.Mesh || geoInput.ObjectType == Rhino.DocObjects.ObjectType.Curve)
             {
                 if (geoInput.ObjectType == Rhino.DocObjects.ObjectType.Mesh)
-                    geo = (Mesh)geoInput;
+                    geo = ((Mesh)geoInput).DuplicateMesh();
                 else
                 {
                     var curve = (Curve)geoInput;

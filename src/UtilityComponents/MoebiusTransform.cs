@@ -73,7 +73,7 @@ namespace Kangaroo2Component.UtilityComponents
                             // The morphed start, interior and end points define the new arc. If
                             // these three points are collinear the arc is invalid, so a line
                             // between the ends is used instead.
-                            Point3d ba = hyperturn.MorphPoint(a.PointAt(0.5 * (a.StartAngle + a.Angle)));
+                            Point3d ba = hyperturn.MorphPoint(a.PointAt(a.StartAngle + 0.5 * a.Angle));
                             Point3d ea = hyperturn.MorphPoint(a.EndPoint);
                             Arc newArc = new Arc(sa, ba, ea);
                             if (newArc.IsValid)

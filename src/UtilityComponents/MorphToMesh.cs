@@ -75,10 +75,9 @@ namespace Kangaroo2Component.UtilityComponents
                             for (int k = 0; k < m.Ngons.Count; k++)
                             {
                                 uint[] indices = m.Ngons[k].BoundaryVertexIndexList();
-                                // The ngon boundary order is reversed so its winding lines up with
+                                // The ngon boundary keeps its order, which winds the same way as
                                 // the reference polygon vertices. Vertex i of the reference then
                                 // maps to vertex i of the face.
-                                Array.Reverse(indices);
 
                                 if (indices.Length == n + 3)
                                 {

@@ -103,12 +103,12 @@ namespace Kangaroo2Component.UtilityComponents
         /// <returns>Fused SubD</returns>
         static SubD fuse(Mesh sdA, Mesh sdB, int boolOption, int smoothSteps)
         {
-            // The input meshes are changed in place. Welding makes shared edges topological, which
-            // the naked-edge and loop walks below rely on.
-            Mesh meshA = sdA;
+            // Copies of the input meshes are welded, leaving the inputs as they are. Welding makes
+            // shared edges topological, which the naked-edge and loop walks below rely on.
+            Mesh meshA = sdA.DuplicateMesh();
             meshA.Vertices.CombineIdentical(true, true);
             meshA.Weld(10);
-            Mesh meshB = sdB;
+            Mesh meshB = sdB.DuplicateMesh();
             meshB.Vertices.CombineIdentical(true, true);
             meshB.Weld(10);
             //1. Mesh/mesh intersection of sdA and sdB

@@ -1,5 +1,5 @@
 // Stand-in for the CAD host's Rhino.Geometry.Circle and Arc, written for this project: a circle
-// in a plane, and an arc of one from its plane's X axis through Angle radians.
+// in a plane, and an arc of one from StartAngle (from its plane's X axis) through Angle radians.
 using System;
 
 namespace Rhino.Geometry
@@ -42,10 +42,19 @@ namespace Rhino.Geometry
         public double Radius { get; set; }
         /// <summary>The sweep in radians, counter-clockwise about the plane's normal from StartAngle.</summary>
         public double Angle { get; set; }
-        public double StartAngle => 0;
+        public double StartAngle { get; }
 
-        /// <summary>The arc from the first point through the second to the third.</summary>
-        public Arc(Point3d startPoint, Point3d pointOnInterior, Point3d endPoint)
+        /// <summary>The part of the circle from angle T0 to angle T1 (radians).</summary>
+        public Arc(Circle circle, Interval angleIntervalRadians) : this()
+        {
+            Plane = circle.Plane;
+            Radius = circle.Radius;
+            StartAngle = angleIntervalRadians.T0;
+            Angle = angleIntervalRadians.T1 - angleIntervalRadians.T0;
+        }
+
+        /// <summary>The arc from the first point (angle 0) through the second to the third.</summary>
+        public Arc(Point3d startPoint, Point3d pointOnInterior, Point3d endPoint) : this()
         {
             var circle = new Circle(startPoint, pointOnInterior, endPoint);
             Plane = circle.Plane;
