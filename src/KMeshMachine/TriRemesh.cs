@@ -193,7 +193,7 @@ namespace Kangaroo2Component.KMeshMachine
                     }
                     else
                     {
-                        var T1 = ((Curve)polyCurves[polyCurves.Count - 1]).TangentAtEnd;
+                        var T1 = polyCurves[polyCurves.Count - 1].TangentAtEnd;
                         var T2 = segments[j].TangentAtStart;
                         var angle = Vector3d.VectorAngle(T1, T2);
                         if (angle < 0.5)
@@ -885,8 +885,8 @@ namespace Kangaroo2Component.KMeshMachine
 
                 // Any edge next to a crease (any curve index, 0 included), or any edge touching an
                 // anchor, uses only the angle test.
-                if (CreaseE[(int)(P.Halfedges[2 * i].NextHalfedge / 2)] != -1 || CreaseE[(int)(P.Halfedges[2 * i].PrevHalfedge / 2)] != -1 ||
-                    CreaseE[(int)(P.Halfedges[2 * i + 1].NextHalfedge / 2)] != -1 || CreaseE[(int)(P.Halfedges[2 * i + 1].PrevHalfedge / 2)] != -1 ||
+                if (CreaseE[P.Halfedges[2 * i].NextHalfedge / 2] != -1 || CreaseE[P.Halfedges[2 * i].PrevHalfedge / 2] != -1 ||
+                    CreaseE[P.Halfedges[2 * i + 1].NextHalfedge / 2] != -1 || CreaseE[P.Halfedges[2 * i + 1].PrevHalfedge / 2] != -1 ||
                     AnchorV[s] != -1 || AnchorV[e] != -1 || AnchorV[l] != -1 || AnchorV[r] != -1)
                 {
                     var sP = P.Vertices[s].ToPoint3d();
@@ -1072,8 +1072,8 @@ namespace Kangaroo2Component.KMeshMachine
             }
             if (pMethod == 2)
             {
-                int neighbourA = (int)(P.Halfedges[P.Halfedges.GetPairHalfedge(P.Halfedges[P.Halfedges[2 * i].PrevHalfedge].PrevHalfedge)].PrevHalfedge / 2);
-                int neighbourB = (int)(P.Halfedges[P.Halfedges.GetPairHalfedge(P.Halfedges[P.Halfedges[2 * i + 1].NextHalfedge].NextHalfedge)].NextHalfedge / 2);
+                int neighbourA = P.Halfedges[P.Halfedges.GetPairHalfedge(P.Halfedges[P.Halfedges[2 * i].PrevHalfedge].PrevHalfedge)].PrevHalfedge / 2;
+                int neighbourB = P.Halfedges[P.Halfedges.GetPairHalfedge(P.Halfedges[P.Halfedges[2 * i + 1].NextHalfedge].NextHalfedge)].NextHalfedge / 2;
                 // Refuses the collapse if an adjacent edge carries the same crease tag. This keeps
                 // the surrounding crease topology intact.
                 if (CreaseE[neighbourA] != CreaseE[i] && CreaseE[neighbourB] != CreaseE[i])
@@ -1085,8 +1085,8 @@ namespace Kangaroo2Component.KMeshMachine
             if (pMethod == 3)
             {
                 int opp = 2 * i + 1;
-                int neighbourA = (int)(P.Halfedges[P.Halfedges.GetPairHalfedge(P.Halfedges[P.Halfedges[2 * i].NextHalfedge].NextHalfedge)].NextHalfedge / 2);
-                int neighbourB = (int)(P.Halfedges[P.Halfedges.GetPairHalfedge(P.Halfedges[P.Halfedges[opp].PrevHalfedge].PrevHalfedge)].PrevHalfedge / 2);
+                int neighbourA = P.Halfedges[P.Halfedges.GetPairHalfedge(P.Halfedges[P.Halfedges[2 * i].NextHalfedge].NextHalfedge)].NextHalfedge / 2;
+                int neighbourB = P.Halfedges[P.Halfedges.GetPairHalfedge(P.Halfedges[P.Halfedges[opp].PrevHalfedge].PrevHalfedge)].PrevHalfedge / 2;
                 if (CreaseE[neighbourA] != CreaseE[i] && CreaseE[neighbourB] != CreaseE[i])
                 {
                     sv = P.Halfedges[opp].StartVertex;
@@ -1166,7 +1166,7 @@ namespace Kangaroo2Component.KMeshMachine
 
         private static double[] getEdgeLengths(KPlanktonMesh P)
         {
-            int itH = (int)(P.Halfedges.Count / 2);
+            int itH = P.Halfedges.Count / 2;
             double[] Lengths = new double[itH];
             Parallel.For(0, itH, (i) =>
             {
