@@ -17,8 +17,7 @@ namespace Kangaroo2Component.KMeshMachine
     public double Calculate(KPlanktonMesh P, int HE)
     {
       int[] idx = P.Halfedges.GetVertices(HE);
-      Point3d p = new Point3d();
-      p = 0.5 * (P.Vertices[idx[0]].ToPoint3d() + P.Vertices[idx[1]].ToPoint3d());
+      Point3d p = 0.5 * (P.Vertices[idx[0]].ToPoint3d() + P.Vertices[idx[1]].ToPoint3d());
       // Length runs from Map.T0 at red 0 to Map.T1 at red 255. Map 0.5 to 2 with red 51 gives 0.5
       // + 0.2 * 1.5 = 0.8. Only red counts, and the point search reaches at most 100 units: past
       // that the colour is black, so the length is Map.T0.

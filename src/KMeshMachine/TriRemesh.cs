@@ -613,7 +613,6 @@ namespace Kangaroo2Component.KMeshMachine
         private Mesh pullBack(Mesh M, Mesh Target)
         {
             Point3d[] pts = M.Vertices.ToPoint3dArray();
-            Point3d[] newPts = pts;
 
             Parallel.For(0, pts.Length, (i) =>
             {
@@ -622,12 +621,12 @@ namespace Kangaroo2Component.KMeshMachine
                 var ray2 = new Ray3d(pts[i], -1 * ray.Direction);
                 double rayB = Rhino.Geometry.Intersect.Intersection.MeshRay(Target, ray2);
 
-                if ((rayA >= 0 && rayA < rayB) || rayB < 0) { newPts[i] = ray.PointAt(rayA); return; }
-                if (rayB >= 0) { newPts[i] = ray2.PointAt(rayB); return; }
+                if ((rayA >= 0 && rayA < rayB) || rayB < 0) { pts[i] = ray.PointAt(rayA); return; }
+                if (rayB >= 0) { pts[i] = ray2.PointAt(rayB); return; }
             });
 
             for (int i = 0; i < M.Vertices.Count; i++)
-                M.Vertices.SetVertex(i, newPts[i]);
+                M.Vertices.SetVertex(i, pts[i]);
 
             return M;
         }
@@ -786,13 +785,13 @@ namespace Kangaroo2Component.KMeshMachine
 
         /// <summary>
         /// Snaps free vertices back onto the target mesh and crease vertices back onto their
-        /// curves. Results go into a separate array read from pts, so the parallel updates do not
-        /// see each other's moves. Anchors never move.
+        /// curves. Each vertex reads and writes only its own slot of pts and reads its neighbours
+        /// from P, which is set only after the loop, so the parallel updates do not see each
+        /// other's moves. Anchors never move.
         /// </summary>
         private bool PullToClosest(KPlanktonMesh P, Mesh M, List<int> Anchors, List<int> CreaseV, List<int> CreaseE, List<Curve> FC, double maxDist)
         {
             Point3d[] pts = P.GetPositions().ToArray();
-            Point3d[] newPts = pts;
             Parallel.For(0, pts.Length, (i) =>
             {
                 if (Anchors[i] == -1)
@@ -804,23 +803,23 @@ namespace Kangaroo2Component.KMeshMachine
                         // tries ray hits along the vertex normal within 0.75 × length. Failing
                         // both, it moves toward a blend of the neighbour average and the unbounded
                         // closest point, capped at 2 × length.
-                        if (M.ClosestPoint(pts[i], out p, 0.3 * maxDist) != -1) { newPts[i] = p; return; }
+                        if (M.ClosestPoint(pts[i], out p, 0.3 * maxDist) != -1) { pts[i] = p; return; }
 
                         var ray1 = new Ray3d(pts[i], Normal(P, i));
                         double rayA = Rhino.Geometry.Intersect.Intersection.MeshRay(M, ray1);
                         var ray2 = new Ray3d(pts[i], -1 * ray1.Direction);
                         double rayB = Rhino.Geometry.Intersect.Intersection.MeshRay(M, ray2);
-                        if (rayA > 0 && rayA < 0.75 * maxDist && (rayB < 0 || rayA < rayB)) { newPts[i] = ray1.PointAt(rayA); return; }
-                        if (rayB > 0 && rayB < 0.75 * maxDist && (rayA < 0 || rayB < rayA)) { newPts[i] = ray2.PointAt(rayB); return; }
+                        if (rayA > 0 && rayA < 0.75 * maxDist && (rayB < 0 || rayA < rayB)) { pts[i] = ray1.PointAt(rayA); return; }
+                        if (rayB > 0 && rayB < 0.75 * maxDist && (rayA < 0 || rayB < rayA)) { pts[i] = ray2.PointAt(rayB); return; }
 
                         int[] neigh = P.Vertices.GetVertexNeighbours(i);
                         Point3d center = new Point3d();
                         for (int j = 0; j < neigh.Length; j++)
                             center += P.Vertices[neigh[j]].ToPoint3d();
-                        Vector3d disM = 0.7 * (center * (1.0 / neigh.Length)) + 0.3 * M.ClosestPoint(pts[i]) - newPts[i];
+                        Vector3d disM = 0.7 * (center * (1.0 / neigh.Length)) + 0.3 * M.ClosestPoint(pts[i]) - pts[i];
                         double a = Math.Min(disM.Length, 2 * maxDist);
                         disM.Unitize();
-                        newPts[i] = newPts[i] + disM * a;
+                        pts[i] = pts[i] + disM * a;
                     }
                     else
                     {
@@ -829,7 +828,7 @@ namespace Kangaroo2Component.KMeshMachine
                         // A crease vertex near its curve snaps to it. Otherwise it goes to the
                         // midpoint, along the curve, of its two crease neighbours, which keeps the
                         // spacing even on the curve.
-                        if (C.ClosestPoint(pts[i], out t, 0.125 * maxDist)) { newPts[i] = C.PointAt(t); return; }
+                        if (C.ClosestPoint(pts[i], out t, 0.125 * maxDist)) { pts[i] = C.PointAt(t); return; }
 
                         int[] hs = P.Vertices.GetHalfedges(i);
                         List<Point3d> anchorPts = new List<Point3d>();
@@ -849,19 +848,19 @@ namespace Kangaroo2Component.KMeshMachine
                             double[] T2 = new double[2];
                             C.ClosestPoint(anchorPts[0], out T2[0]);
                             C.ClosestPoint(anchorPts[1], out T2[1]);
-                            newPts[i] = C.PointAt(MidOnLoop(C, T2));
+                            pts[i] = C.PointAt(MidOnLoop(C, T2));
                             return;
                         }
 
                         double t1;
                         C.ClosestPoint(pts[i], out t1);
-                        newPts[i] = C.PointAt(t1);
+                        pts[i] = C.PointAt(t1);
                     }
                 }
             });
 
             for (int i = 0; i < pts.Length; i++)
-                P.Vertices.SetVertex(i, newPts[i]);
+                P.Vertices.SetVertex(i, pts[i]);
             return true;
         }
 
@@ -1029,7 +1028,6 @@ namespace Kangaroo2Component.KMeshMachine
                     newP = MidPt(P, i);
                     Vector3d normalA = getFaceNormal(P, P.Halfedges[2 * i].AdjacentFace, true);
                     Vector3d normalB = getFaceNormal(P, P.Halfedges[2 * i + 1].AdjacentFace, true);
-                    double rayL = rayLength;
                     var ray1 = new Ray3d(newP, normalA + normalB);
                     double rayA = Rhino.Geometry.Intersect.Intersection.MeshRay(targetMesh, ray1);
                     var ray2 = new Ray3d(newP, -1 * ray1.Direction);
@@ -1037,8 +1035,8 @@ namespace Kangaroo2Component.KMeshMachine
                     // Pulls the merged point onto the target along the averaged face normal. The
                     // hit is accepted only closer than the target length, and the nearer of the
                     // two directions wins.
-                    if (rayA >= 0 && rayA < rayL && (rayA < rayB || rayB < 0)) newP = ray1.PointAt(rayA);
-                    else if (rayB > 0 && rayB < rayL && (rayB < rayA || rayA < 0)) newP = ray2.PointAt(rayB);
+                    if (rayA >= 0 && rayA < rayLength && (rayA < rayB || rayB < 0)) newP = ray1.PointAt(rayA);
+                    else if (rayB > 0 && rayB < rayLength && (rayB < rayA || rayA < 0)) newP = ray2.PointAt(rayB);
                 }
                 else
                 {
@@ -1128,13 +1126,12 @@ namespace Kangaroo2Component.KMeshMachine
                 newP = MidPt(P, i);
                 Vector3d normalA = getFaceNormal(P, P.Halfedges[2 * i].AdjacentFace, true);
                 Vector3d normalB = getFaceNormal(P, P.Halfedges[2 * i + 1].AdjacentFace, true);
-                double rayL = rayLength;
                 var ray1 = new Ray3d(newP, normalA + normalB);
                 double rayA = Rhino.Geometry.Intersect.Intersection.MeshRay(targetMesh, ray1);
                 var ray2 = new Ray3d(newP, -1 * ray1.Direction);
                 double rayB = Rhino.Geometry.Intersect.Intersection.MeshRay(targetMesh, ray2);
-                if (rayA >= 0 && rayA < rayL && (rayA < rayB || rayB < 0)) newP = ray1.PointAt(rayA);
-                else if (rayB > 0 && rayB < rayL && (rayB < rayA || rayA < 0)) newP = ray2.PointAt(rayB);
+                if (rayA >= 0 && rayA < rayLength && (rayA < rayB || rayB < 0)) newP = ray1.PointAt(rayA);
+                else if (rayB > 0 && rayB < rayLength && (rayB < rayA || rayA < 0)) newP = ray2.PointAt(rayB);
             }
             else
             {
@@ -1170,8 +1167,7 @@ namespace Kangaroo2Component.KMeshMachine
             double[] Lengths = new double[itH];
             Parallel.For(0, itH, (i) =>
             {
-                var L = P.Halfedges.GetLength(2 * i);
-                Lengths[i] = L;
+                Lengths[i] = P.Halfedges.GetLength(2 * i);
             });
             return Lengths;
         }
