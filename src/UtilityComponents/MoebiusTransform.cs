@@ -45,7 +45,7 @@ namespace Kangaroo2Component.UtilityComponents
                 Point3d p = Point3d.Unset;
                 // Points are tested first so they morph directly and keep their point type instead
                 // of being wrapped as generic geometry.
-                bool isPt = GH_Convert.ToPoint3d(goo, ref p,0);
+                bool isPt = GH_Convert.ToPoint3d(goo, ref p, GH_Conversion.Primary);
 
                 if (isPt)
                 {

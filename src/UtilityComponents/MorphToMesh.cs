@@ -58,7 +58,7 @@ namespace Kangaroo2Component.UtilityComponents
                     // The piece's bounding box decides which reference polygon it belongs to. Slot
                     // k covers x in (10k-5, 10k+5), which matches the polygon with k+3 sides
                     // centred at x = 10k. A piece that crosses a slot boundary is skipped.
-                    for (int k = 0; k < 6; k++)
+                    for (int k = 0; k < refs.Length; k++)
                     {
                         if (minX > k * 10 - 5 && maxX < k * 10 + 5)
                         {
