@@ -575,7 +575,7 @@ namespace Kangaroo2Component.UtilityComponents
             }
             int currentA = 0;
             //find closest start point on the other side
-            int currentB = Rhino.Collections.Point3dList.ClosestIndexInList(Pb, Pa[currentA]);
+            int startB = Rhino.Collections.Point3dList.ClosestIndexInList(Pb, Pa[currentA]);
 
             //setup
             int b_iter = 0;
@@ -595,13 +595,13 @@ namespace Kangaroo2Component.UtilityComponents
                 // B is walked from the vertex closest to Pa[0], offset by b_iter and taken modulo
                 // its length. So the strip starts at matching points even when the loops start at
                 // different places.
-                int currA = (currentB + b_iter) % Pb.Length;
-                int nextA = currA + 1;
-                nextA = nextA % Pb.Length;//wrap
-                int nextB = currentA + 1;
-                nextB = nextB % Pa.Length;//wrap
-                double testDistA = Pa[currentA].DistanceTo(Pb[nextA]);
-                double testDistB = Pa[nextB].DistanceTo(Pb[currA]);
+                int currentB = (startB + b_iter) % Pb.Length;
+                int nextB = currentB + 1;
+                nextB = nextB % Pb.Length;//wrap
+                int nextA = currentA + 1;
+                nextA = nextA % Pa.Length;//wrap
+                double testDistA = Pa[currentA].DistanceTo(Pb[nextB]);
+                double testDistB = Pa[nextA].DistanceTo(Pb[currentB]);
                 int excess_t = Math.Max(aTris - max, 0);
                 int excess_b = Math.Max(bTris - max, 0);
                 bool tB;
@@ -629,14 +629,14 @@ namespace Kangaroo2Component.UtilityComponents
                 }
                 if (tB)
                 {
-                    m.Faces.AddFace(a[currentA], b[currA], a[nextB]);
-                    currentA = nextB;
+                    m.Faces.AddFace(a[currentA], b[currentB], a[nextA]);
+                    currentA = nextA;
                     bTris++;
                     aTris = 1;
                 }
                 else
                 {
-                    m.Faces.AddFace(a[currentA], b[currA], b[nextA]);
+                    m.Faces.AddFace(a[currentA], b[currentB], b[nextB]);
                     b_iter += 1;
                     aTris++;
                     bTris = 1;
